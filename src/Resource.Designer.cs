@@ -1,0 +1,6 @@
+namespace FTPRushMaui
+{
+    public class Resource : _Microsoft.Android.Resource.Designer.ResourceConstant
+    {
+    }
+}
