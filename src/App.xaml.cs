@@ -1,4 +1,4 @@
-using FTPRushCore.Rush;
+using static FTPRushCore.Rush;
 using FTPRushCore.Models;
 using FTPRushCore.ViewModels;
 using FTPRushMaui.ViewModels;
@@ -27,6 +27,8 @@ public partial class App : Application
 
     public App()
     {
+        FileHelper = new AndroidFileHelper();
+        GuiHelper = new GUIHelper();
         InitializeComponent();
     }
 

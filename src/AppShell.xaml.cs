@@ -1,5 +1,4 @@
 using FTPRushCore;
-using FTPRushCore.Aws;
 using FTPRushCore.Settings;
 using FTPRushCore.Transfer;
 using FTPRushMaui.Views;

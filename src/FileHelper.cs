@@ -23,7 +23,7 @@ using Uri = Android.Net.Uri;
 
 namespace FTPRushMaui
 {
-    public partial class FileHelper : IFileHelper
+    public partial class AndroidFileHelper : IFileHelper
     {
         public string GetSettingFolder()
         {

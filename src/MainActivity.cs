@@ -5,7 +5,6 @@ using Android.Content;
 using FTPRushCore.Protocol;
 using FTPRushCore;
 using Android.Webkit;
-using Java.Util;
 
 namespace FTPRushMaui;
 

@@ -1,4 +1,3 @@
-using FTPRushCore.Platform;
 using FTPRushCore.Settings;
 using FTPRushCore.Transfer;
 using FTPRushCore.Models;

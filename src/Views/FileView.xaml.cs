@@ -862,7 +862,7 @@ public partial class FileView : ContentPage
 
     private async void PreviewFile(string fullname)
     {
-        if (Rush.DeviceOS == DeviceOS.Android)
+        if (Rush.DeviceOS == FTPRushCore.DeviceOS.Android)
         {
             PreviewFileAndroid(fullname);
             return;

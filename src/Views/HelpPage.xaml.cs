@@ -1,4 +1,4 @@
-using FTPRushCore.Rush;
+using static FTPRushCore.Rush;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui;
 

@@ -1,6 +1,3 @@
-using FTPRushCore.Extensions;
-using FTPRushCore.FileStorage;
-using FTPRushCore.Helper;
 using FTPRushCore.Models;
 using FTPRushCore.Protocol;
 using FTPRushCore.Settings;

@@ -1,7 +1,5 @@
 using FTPRushCore.Models;
 using FTPRushCore.Settings;
-using FTPRushMaui.FC;
-using FTPRushMaui.Helpers;
 using FTPRushMaui.ViewModels;
 using RGPopup.Maui.Pages;
 using RGPopup.Maui.Services;

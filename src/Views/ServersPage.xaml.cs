@@ -7,7 +7,6 @@ using FTPRushCore.Settings;
 using FTPRushCore.Models;
 
 using FTPRushMaui.ViewModels;
-using FTPRushMaui.Views.popup;
 
 using static FTPRushCore.Settings.Options;
 using static FTPRushMaui.ViewModels.ServersViewModel;

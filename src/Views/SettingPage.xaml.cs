@@ -1,6 +1,6 @@
 namespace FTPRushMaui.Views;
 
-using FTPRushCore.Rush;
+using static FTPRushCore.Rush;
 using FTPRushCore.Settings;
 using FTPRushMaui.Views.Settings;
 using Microsoft.Maui.Controls;
