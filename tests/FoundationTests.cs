@@ -1,0 +1,123 @@
+using System.Collections.ObjectModel;
+using FTPRushCore;
+using FTPRushCore.Models;
+using FTPRushCore.Settings;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace FTPRushMaui.Tests;
+
+/// <summary>An IFileHelper whose setting folder is a temporary folder; the rest is unused here.</summary>
+internal class TempFileHelper : IFileHelper
+{
+    public string Folder = Path.Combine(Path.GetTempPath(), "rush-" + Guid.NewGuid().ToString("N")) + "/";
+    public string GetSettingFolder() => Folder;
+    public string GetDefaultStartFolder() => "/";
+    public string GetRootFolder() => Folder;
+    public void OpenFile(string filename) { }
+    public void ShareFile(string filename) { }
+    public void OpenUrl(string url) { }
+    public string GetBaseUrl() => null;
+    public Task<List<string>> PickImageAsync() => Task.FromResult<List<string>>(null);
+    public Task<List<string>> PickFileAsync() => Task.FromResult<List<string>>(null);
+}
+
+[Collection("core-static")]
+public class FoundationTests : IDisposable
+{
+    private readonly IFileHelper _oldHelper = Rush.FileHelper;
+    private readonly TempFileHelper _helper = new();
+
+    public FoundationTests() => Rush.FileHelper = _helper;
+
+    public void Dispose()
+    {
+        Rush.FileHelper = _oldHelper;
+        Options.Setting = new Setting();
+        Options.LoadLang("English");
+        if (Directory.Exists(_helper.Folder)) Directory.Delete(_helper.Folder, true);
+    }
+
+    [Theory]
+    [InlineData("ftp://user:p%40ss@example.org:2121/pub", ServerProtocol.FTP, FTPEnryptMode.None, false, "example.org", 2121, "user", "p@ss")]
+    [InlineData("ftps://example.org", ServerProtocol.FTP, FTPEnryptMode.OnlyData, false, "example.org", -1, null, null)]
+    [InlineData("ftpes://u@example.org:21", ServerProtocol.FTP, FTPEnryptMode.All, false, "example.org", 21, "u", null)]
+    [InlineData("SFTP://u:p@10.0.0.1", ServerProtocol.SFTP, FTPEnryptMode.None, false, "10.0.0.1", -1, "u", "p")]
+    [InlineData("http://example.org:8080/dav/", ServerProtocol.HTTPS, FTPEnryptMode.None, false, "example.org", 8080, null, null)]
+    [InlineData("https://u:p@example.org", ServerProtocol.HTTPS, FTPEnryptMode.None, true, "example.org", -1, "u", "p")]
+    [InlineData(" example.org ", ServerProtocol.NONE, FTPEnryptMode.None, false, "example.org", -1, null, null)]
+    public void ParseServer_SplitsUrl(string text, ServerProtocol protocol, FTPEnryptMode mode, bool https, string host, int port, string user, string pass)
+    {
+        var s = Rush.ParseServer(text);
+        Assert.Equal((protocol, mode, https, host, port, user, pass), (s.Protocol, s.FTPEnryptMode, s.UseHTTPS, s.Host, s.Port, s.Username, s.Password));
+    }
+
+    [Fact]
+    public void Settings_SavedAndReadBackByInitialize()
+    {
+        Options.Setting.ConnectionTimeOut = 12;
+        Options.Setting.DirectFXP = true;
+        Options.Setting.DefaultActionType = ActionType.Transfer;
+        Options.LoadLang("简体中文");
+        Options.Save();
+
+        Options.Setting = new Setting();
+        Options.LoadLang("English");
+        Rush.Initialize(DeviceOS.Android, ProgramType.Maui);
+
+        Assert.Equal(DeviceOS.Android, Rush.DeviceOS);
+        Assert.Equal((12, true, ActionType.Transfer, "简体中文"),
+            (Options.Setting.ConnectionTimeOut, Options.Setting.DirectFXP, Options.Setting.DefaultActionType, Options.Setting.Lang));
+        Assert.Equal("取消", Options.Lang[L.Cancel]);
+    }
+
+    [Fact]
+    public void LoadLang_SwitchesTexts()
+    {
+        Assert.Equal("Cancel", Options.Lang[L.Cancel]);
+        Options.LoadLang(Options.LangList[1]);
+        Assert.Equal("取消", Options.Lang[L.Cancel]);
+    }
+
+    [Fact]
+    public void LangFiles_TranslateEveryKey()
+    {
+        foreach (var file in new[] { "en", "zh-CN" })
+        {
+            var texts = Options.ReadLang(file);
+            Assert.All(Enum.GetNames<L>(), k => Assert.False(string.IsNullOrEmpty(texts.GetValueOrDefault(k)), file + ": " + k));
+        }
+    }
+
+    [Fact]
+    public void IsSameServer_ComparesProtocolHostPortUser()
+    {
+        var a = new Server { Protocol = ServerProtocol.FTP, Host = "Example.org", Port = 21, Username = "u", Password = "x" };
+        var b = a.Clone();
+        b.Host = "example.ORG";
+        b.Password = "y";
+        Assert.True(a.IsSameServer(b));
+        b.Port = 22;
+        Assert.False(a.IsSameServer(b));
+        Assert.False(a.IsSameServer(null));
+        Assert.True(Server.Local.IsSameServer(Server.Local));
+    }
+
+    [Fact]
+    public void Server_RoundTripsThroughSiteJson()
+    {
+        var list = new ObservableCollection<Server>
+        {
+            new() { Name = "n", Host = "h", Port = 990, Protocol = ServerProtocol.FTP, FTPEnryptMode = FTPEnryptMode.OnlyData,
+                    LoginType = LoginType.Ask, Username = "u", Password = "p", IsSelected = true },
+        };
+        string json = JsonConvert.SerializeObject(list);
+        var s = JsonConvert.DeserializeObject<ObservableCollection<Server>>(json)[0];
+
+        Assert.DoesNotContain("IsSelected", json);
+        Assert.DoesNotContain("ItSelf", json);
+        Assert.Equal(("n", "h", 990, FTPEnryptMode.OnlyData, LoginType.Ask, "p", false),
+            (s.Name, s.Host, s.Port, s.FTPEnryptMode, s.LoginType, s.Password, s.IsSelected));
+        Assert.Equal("ftps://h:990", s.DisplayText);
+    }
+}
