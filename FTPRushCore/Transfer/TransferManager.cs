@@ -5,405 +5,408 @@ using FTPRushCore.Models;
 using FTPRushCore.Protocol;
 using FTPRushCore.Settings;
 
-namespace FTPRushCore.Transfer;
-
-/// <summary>
-/// Owns the transfer lists and runs queued items on background tasks. The lists change on the
-/// thread that created the manager (its SynchronizationContext); without one, inline under a lock.
-/// </summary>
-public class TransferManager : INotifyPropertyChanged
+namespace FTPRushCore.Transfer
 {
-    static TransferManager _instance;
-    static readonly object _instanceLock = new();
-
-    public static TransferManager Instance()
+    /// <summary>
+    /// Owns the transfer lists and runs queued items on background tasks. The lists change on the
+    /// thread that created the manager (its SynchronizationContext); without one, inline under a lock.
+    /// </summary>
+    public class TransferManager : INotifyPropertyChanged
     {
-        lock (_instanceLock) return _instance ??= new TransferManager();
-    }
+        static TransferManager _instance;
+        static readonly object _instanceLock = new();
 
-    readonly SynchronizationContext _ctx = SynchronizationContext.Current;
-    readonly object _lock = new();
-    readonly SemaphoreSlim _askLock = new(1, 1);
-    // Running items with the bytes and time of the last speed sample.
-    readonly Dictionary<TransferItem, (long Bytes, DateTime Time)> _running = new();
-    readonly Dictionary<TransferType, DateTime> _nextSend = new();
-    CancellationTokenSource _stop = new();
-    TargetExist? _always;
-    int _active;
-    bool _isActive;
-
-    public ObservableCollection<TransferItem> QueueItems { get; } = new();
-    public ObservableCollection<TransferItem> SuccessItems { get; } = new();
-    public ObservableCollection<TransferItem> FailedItems { get; } = new();
-    public ObservableCollection<TransferItem> SkippedItems { get; } = new();
-
-    public event PropertyChangedEventHandler PropertyChanged;
-
-    public bool IsActive
-    {
-        get => _isActive;
-        private set
+        public static TransferManager Instance()
         {
-            if (_isActive == value) return;
-            _isActive = value;
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsActive)));
+            lock (_instanceLock) return _instance ??= new TransferManager();
         }
-    }
 
-    public void StartProcess() => Run(() => { IsActive = true; Pump(); });
+        readonly SynchronizationContext _ctx = SynchronizationContext.Current;
+        readonly object _lock = new();
+        readonly SemaphoreSlim _askLock = new(1, 1);
+        // Running items with the bytes and time of the last speed sample.
+        readonly Dictionary<TransferItem, (long Bytes, DateTime Time)> _running = new();
+        readonly Dictionary<TransferType, DateTime> _nextSend = new();
+        CancellationTokenSource _stop = new();
+        TargetExist? _always;
+        int _active;
+        bool _isActive;
 
-    /// <summary>Running items are stopped and stay queued; removeAll also empties the queue.</summary>
-    public void StopProcess(bool removeAll)
-    {
-        Run(() =>
+        public ObservableCollection<TransferItem> QueueItems { get; } = new();
+        public ObservableCollection<TransferItem> SuccessItems { get; } = new();
+        public ObservableCollection<TransferItem> FailedItems { get; } = new();
+        public ObservableCollection<TransferItem> SkippedItems { get; } = new();
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public bool IsActive
         {
-            _stop.Cancel();
-            _stop = new CancellationTokenSource();
-            IsActive = false;
-            _always = null;
-            if (removeAll) QueueItems.Clear();
-        });
-    }
-
-    public void StopAndRemoveAll() => StopProcess(true);
-
-    /// <summary>Uploads a device file into the target's current folder.</summary>
-    public void TransferLocalFile(string localPath, ViewModels.FileViewModel target)
-    {
-        Add([NewItem(Server.Local, localPath, target.Server, target.CurrentDir + Rush.GetPathLastPart(localPath))], false);
-    }
-
-    /// <summary>Uploads a device folder, recursively, into the target's current folder.</summary>
-    public Task TransferLocalDir(string localPath, ViewModels.FileViewModel target)
-    {
-        var dir = Rush.FormatDir(localPath);
-        return AddDirs(Server.Local, target.Server, [(dir, target.CurrentDir + Rush.GetPathLastPart(dir.TrimEnd('/')) + "/")], false);
-    }
-
-    /// <summary>Downloads one item at once (no queue, overwrites) and returns its final state.</summary>
-    public async Task<TransferState> LoadFile(TransferItem item)
-    {
-        item.TransferState = TransferState.Transfering;
-        lock (_lock) _running[item] = (0, DateTime.Now);
-        var state = await Task.Run(() => Process(item, CancellationToken.None, true));
-        lock (_lock) _running.Remove(item);
-        item.TransferState = state;
-        return state;
-    }
-
-    public void ResetFailedItemRange(IEnumerable<TransferItem> items) => Reset(items, FailedItems);
-
-    public void ResetSuccessfulItemRange(IEnumerable<TransferItem> items) => Reset(items, SuccessItems);
-
-    /// <summary>Speed of each running item since the last call.</summary>
-    public void RefreshSpeed()
-    {
-        lock (_lock)
-        {
-            var now = DateTime.Now;
-            foreach (var item in _running.Keys.ToList())
+            get => _isActive;
+            private set
             {
-                var (bytes, time) = _running[item];
-                var sec = (now - time).TotalSeconds;
-                if (sec < 0.1) continue;
-                item.Speed = (long)((item.Transferred - bytes) / sec);
-                _running[item] = (item.Transferred, now);
+                if (_isActive == value) return;
+                _isActive = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsActive)));
             }
         }
-    }
 
-    internal static TransferItem NewItem(Server source, string sourceName, Server target, string targetName)
-    {
-        return new TransferItem
-        {
-            SourceServer = source,
-            TargetServer = target,
-            SourceName = sourceName,
-            TargetName = targetName,
-            Name = Rush.GetPathLastPart(sourceName),
-            TransferType = source.Protocol == ServerProtocol.Local ? TransferType.Upload
-                : target.Protocol == ServerProtocol.Local ? TransferType.Download : TransferType.ServerToServer,
-            TransferState = TransferState.Queued
-        };
-    }
+        public void StartProcess() => Run(() => { IsActive = true; Pump(); });
 
-    /// <summary>Queues items; unless bqueue, processing starts.</summary>
-    internal void Add(IEnumerable<TransferItem> items, bool bqueue)
-    {
-        Run(() =>
+        /// <summary>Running items are stopped and stay queued; removeAll also empties the queue.</summary>
+        public void StopProcess(bool removeAll)
         {
-            foreach (var item in items) QueueItems.Add(item);
-            if (!bqueue) IsActive = true;
-            Pump();
-        });
-    }
-
-    /// <summary>Walks each source folder, creating the target folders and queuing every file.</summary>
-    internal async Task AddDirs(Server source, Server target, IEnumerable<(string Source, string Target)> dirs, bool bqueue)
-    {
-        try
-        {
-            using var src = FileClient.Create(source);
-            using var dst = FileClient.Create(target);
-            await src.Connect();
-            await dst.Connect();
-            var items = new List<TransferItem>();
-            foreach (var (s, t) in dirs) await Walk(src, dst, s, t, items);
-            Add(items, bqueue);
-        }
-        catch (Exception ex)
-        {
-            Rush.ReportError(ex.Message);
-        }
-    }
-
-    async Task Walk(IFileClient src, IFileClient dst, string srcDir, string dstDir, List<TransferItem> items)
-    {
-        if (await dst.GetFileInfo(dstDir) == null) await dst.CreateDirectory(dstDir);
-        foreach (var f in await src.ListDir(srcDir))
-        {
-            if (f.Name is "." or "..") continue;
-            if (f.Dir) await Walk(src, dst, srcDir + f.Name + "/", dstDir + f.Name + "/", items);
-            else items.Add(NewItem(src.Server, srcDir + f.Name, dst.Server, dstDir + f.Name));
-        }
-    }
-
-    void Reset(IEnumerable<TransferItem> items, ObservableCollection<TransferItem> from)
-    {
-        Run(() =>
-        {
-            foreach (var item in items.ToList())
+            Run(() =>
             {
-                from.Remove(item);
-                item.TransferState = TransferState.Queued;
-                item.Transferred = 0;
-                item.Percent = 0;
-                item.Speed = 0;
-                item.Error = null;
-                item.RetryCount = 0;
-                QueueItems.Add(item);
-            }
-            IsActive = true;
-            Pump();
-        });
-    }
-
-    // Runs on the manager's thread under the lock: starts queued items up to TransferMaxNum.
-    void Pump()
-    {
-        if (!IsActive) return;
-        foreach (var item in QueueItems.ToList())
-        {
-            if (_active >= Math.Max(1, Options.Setting.TransferMaxNum)) break;
-            if (item.TransferState != TransferState.Queued || _running.ContainsKey(item)) continue;
-            item.TransferState = TransferState.Transfering;
-            _running[item] = (item.Transferred, DateTime.Now);
-            _active++;
-            var stop = _stop.Token;
-            Task.Run(async () =>
-            {
-                var state = await Process(item, stop, false);
-                Run(() =>
-                {
-                    _running.Remove(item);
-                    _active--;
-                    item.TransferState = state;
-                    var list = state switch
-                    {
-                        TransferState.Finished => SuccessItems,
-                        TransferState.Failed => FailedItems,
-                        TransferState.Skipped => SkippedItems,
-                        _ => null
-                    };
-                    if (list != null && QueueItems.Remove(item)) list.Add(item);
-                    Pump();
-                });
+                _stop.Cancel();
+                _stop = new CancellationTokenSource();
+                IsActive = false;
+                _always = null;
+                if (removeAll) QueueItems.Clear();
             });
         }
-        if (_active == 0)
-        {
-            IsActive = false;
-            _always = null;
-        }
-    }
 
-    /// <summary>
-    /// One item with retries. Returns Queued when the manager stopped it, Stopped when the item was
-    /// cancelled.
-    /// </summary>
-    async Task<TransferState> Process(TransferItem item, CancellationToken stop, bool load)
-    {
-        using var cts = CancellationTokenSource.CreateLinkedTokenSource(item.Token, stop);
-        var ct = cts.Token;
-        TargetExist? mode = load ? TargetExist.覆盖 : null;
-        while (true)
+        public void StopAndRemoveAll() => StopProcess(true);
+
+        /// <summary>Uploads a device file into the target's current folder.</summary>
+        public void TransferLocalFile(string localPath, ViewModels.FileViewModel target)
+        {
+            Add([NewItem(Server.Local, localPath, target.Server, target.CurrentDir + Rush.GetPathLastPart(localPath))], false);
+        }
+
+        /// <summary>Uploads a device folder, recursively, into the target's current folder.</summary>
+        public Task TransferLocalDir(string localPath, ViewModels.FileViewModel target)
+        {
+            var dir = Rush.FormatDir(localPath);
+            return AddDirs(Server.Local, target.Server, [(dir, target.CurrentDir + Rush.GetPathLastPart(dir.TrimEnd('/')) + "/")], false);
+        }
+
+        /// <summary>Downloads one item at once (no queue, overwrites) and returns its final state.</summary>
+        public async Task<TransferState> LoadFile(TransferItem item)
+        {
+            item.TransferState = TransferState.Transfering;
+            lock (_lock) _running[item] = (0, DateTime.Now);
+            var state = await Task.Run(() => Process(item, CancellationToken.None, true));
+            lock (_lock) _running.Remove(item);
+            item.TransferState = state;
+            return state;
+        }
+
+        public void ResetFailedItemRange(IEnumerable<TransferItem> items) => Reset(items, FailedItems);
+
+        public void ResetSuccessfulItemRange(IEnumerable<TransferItem> items) => Reset(items, SuccessItems);
+
+        /// <summary>Speed of each running item since the last call.</summary>
+        public void RefreshSpeed()
+        {
+            lock (_lock)
+            {
+                var now = DateTime.Now;
+                foreach (var item in _running.Keys.ToList())
+                {
+                    var (bytes, time) = _running[item];
+                    var sec = (now - time).TotalSeconds;
+                    if (sec < 0.1) continue;
+                    item.Speed = (long)((item.Transferred - bytes) / sec);
+                    _running[item] = (item.Transferred, now);
+                }
+            }
+        }
+
+        internal static TransferItem NewItem(Server source, string sourceName, Server target, string targetName)
+        {
+            return new TransferItem
+            {
+                SourceServer = source,
+                TargetServer = target,
+                SourceName = sourceName,
+                TargetName = targetName,
+                Name = Rush.GetPathLastPart(sourceName),
+                TransferType = source.Protocol == ServerProtocol.Local ? TransferType.Upload
+                    : target.Protocol == ServerProtocol.Local ? TransferType.Download : TransferType.ServerToServer,
+                TransferState = TransferState.Queued
+            };
+        }
+
+        /// <summary>Queues items; unless bqueue, processing starts.</summary>
+        internal void Add(IEnumerable<TransferItem> items, bool bqueue)
+        {
+            Run(() =>
+            {
+                foreach (var item in items) QueueItems.Add(item);
+                if (!bqueue) IsActive = true;
+                Pump();
+            });
+        }
+
+        /// <summary>Walks each source folder, creating the target folders and queuing every file.</summary>
+        internal async Task AddDirs(Server source, Server target, IEnumerable<(string Source, string Target)> dirs, bool bqueue)
         {
             try
             {
-                using var src = FileClient.Create(item.SourceServer);
-                using var dst = FileClient.Create(item.TargetServer);
-                await src.Connect(ct);
-                await dst.Connect(ct);
-                var info = await src.GetFileInfo(item.SourceName, ct)
-                    ?? throw new FileNotFoundException("File not found: " + item.SourceName);
-                item.Size = info.Size;
-                mode ??= await Decide(item, info, dst, ct);
-                if (mode == TargetExist.跳过) return TransferState.Skipped;
-
-                long offset = mode == TargetExist.续传 ? (await dst.GetFileInfo(item.TargetName, ct))?.Size ?? 0 : 0;
-                var start = DateTime.Now;
-                if (Options.Setting.DirectFXP && src is FtpFileClient fs && dst is FtpFileClient fd)
-                {
-                    await Fxp(fs, fd, item, offset, ct);
-                }
-                else
-                {
-                    await using var input = await src.OpenRead(item.SourceName, offset, ct);
-                    await using (var output = await dst.OpenWrite(item.TargetName, offset > 0, ct))
-                        await Copy(input, output, item, offset, ct);
-                }
-                item.Transferred = item.Size;
-                item.Percent = 1;
-                item.Speed = (long)((item.Size - offset) / Math.Max((DateTime.Now - start).TotalSeconds, 0.001));
-                var dir = item.TargetName[..(item.TargetName.LastIndexOf('/') + 1)];
-                var server = item.TargetServer;
-                Run(() => Rush.GuiHelper?.ResetFileList(dir, server));
-                return TransferState.Finished;
-            }
-            catch (Exception) when (ct.IsCancellationRequested)
-            {
-                return stop.IsCancellationRequested ? TransferState.Queued : TransferState.Stopped;
+                using var src = FileClient.Create(source);
+                using var dst = FileClient.Create(target);
+                await src.Connect();
+                await dst.Connect();
+                var items = new List<TransferItem>();
+                foreach (var (s, t) in dirs) await Walk(src, dst, s, t, items);
+                Add(items, bqueue);
             }
             catch (Exception ex)
             {
-                if (item.RetryCount >= Options.Setting.ConnectionRetryNum)
-                {
-                    item.Error = ex.Message;
-                    return TransferState.Failed;
-                }
-                item.RetryCount++;
-                try { await Task.Delay(TimeSpan.FromSeconds(Options.Setting.ConnectionDelay), ct); }
-                catch (OperationCanceledException) { return stop.IsCancellationRequested ? TransferState.Queued : TransferState.Stopped; }
+                Rush.ReportError(ex.Message);
             }
         }
-    }
 
-    /// <summary>What to do with the target: asks when it exists; rename loops until a free name.</summary>
-    async Task<TargetExist> Decide(TransferItem item, RushFileInfo source, IFileClient dst, CancellationToken ct)
-    {
-        while (true)
+        async Task Walk(IFileClient src, IFileClient dst, string srcDir, string dstDir, List<TransferItem> items)
         {
-            var target = await dst.GetFileInfo(item.TargetName, ct);
-            if (target == null) return TargetExist.覆盖;
-            TargetExist ret;
-            await _askLock.WaitAsync(ct);
-            try
+            await dst.CreateDirectory(dstDir);
+            foreach (var f in await src.ListDir(srcDir))
             {
-                if (_always is TargetExist always)
-                {
-                    ret = always;
-                }
-                else
-                {
-                    var answer = await OnUi(() => Rush.GuiHelper.AskFileExistAction(
-                        new TransferFileInfo { Name = item.SourceName, Size = source.Size, Date = source.Date },
-                        new TransferFileInfo { Name = item.TargetName, Size = target.Size, Date = target.Date }));
-                    ret = answer.TaskExist;
-                    if (answer.Always) _always = ret;
-                }
+                if (f.Name is "." or "..") continue;
+                if (f.Dir) await Walk(src, dst, srcDir + f.Name + "/", dstDir + f.Name + "/", items);
+                else items.Add(NewItem(src.Server, srcDir + f.Name, dst.Server, dstDir + f.Name));
             }
-            finally
+        }
+
+        void Reset(IEnumerable<TransferItem> items, ObservableCollection<TransferItem> from)
+        {
+            Run(() =>
             {
-                _askLock.Release();
+                foreach (var item in items.ToList())
+                {
+                    from.Remove(item);
+                    item.TransferState = TransferState.Queued;
+                    item.Transferred = 0;
+                    item.Percent = 0;
+                    item.Speed = 0;
+                    item.Error = null;
+                    item.RetryCount = 0;
+                    QueueItems.Add(item);
+                }
+                IsActive = true;
+                Pump();
+            });
+        }
+
+        // Runs on the manager's thread under the lock: starts queued items up to TransferMaxNum.
+        void Pump()
+        {
+            if (!IsActive) return;
+            foreach (var item in QueueItems.ToList())
+            {
+                if (_active >= Math.Max(1, Options.Setting.TransferMaxNum)) break;
+                if (item.TransferState != TransferState.Queued || _running.ContainsKey(item)) continue;
+                item.TransferState = TransferState.Transfering;
+                _running[item] = (item.Transferred, DateTime.Now);
+                _active++;
+                var stop = _stop.Token;
+                Task.Run(async () =>
+                {
+                    var state = await Process(item, stop, false);
+                    Run(() =>
+                    {
+                        _running.Remove(item);
+                        _active--;
+                        item.TransferState = state;
+                        var list = state switch
+                        {
+                            TransferState.Finished => SuccessItems,
+                            TransferState.Failed => FailedItems,
+                            TransferState.Skipped => SkippedItems,
+                            _ => null
+                        };
+                        if (list != null && QueueItems.Remove(item)) list.Add(item);
+                        Pump();
+                    });
+                });
             }
-            if (ret != TargetExist.重命名) return ret;
-            var name = await OnUi(() => Rush.GuiHelper.GetNewFileName(item.TargetName));
-            if (string.IsNullOrEmpty(name)) return TargetExist.跳过;
-            item.TargetName = item.TargetName[..(item.TargetName.LastIndexOf('/') + 1)] + name;
+            if (_active == 0)
+            {
+                IsActive = false;
+                _always = null;
+            }
         }
-    }
 
-    async Task Copy(Stream input, Stream output, TransferItem item, long offset, CancellationToken ct)
-    {
-        var buf = new byte[32768];
-        item.Transferred = offset;
-        int n;
-        while ((n = await input.ReadAsync(buf, ct)) > 0)
+        /// <summary>
+        /// One item with retries. Returns Queued when the manager stopped it, Stopped when the item was
+        /// cancelled.
+        /// </summary>
+        async Task<TransferState> Process(TransferItem item, CancellationToken stop, bool load)
         {
-            await Throttle(item.TransferType, n, ct);
-            await output.WriteAsync(buf.AsMemory(0, n), ct);
-            item.Transferred += n;
-            item.Percent = item.Size > 0 ? Math.Min(1, (double)item.Transferred / item.Size) : 1;
+            using var cts = CancellationTokenSource.CreateLinkedTokenSource(item.Token, stop);
+            var ct = cts.Token;
+            TargetExist? mode = load ? TargetExist.覆盖 : null;
+            while (true)
+            {
+                try
+                {
+                    using var src = FileClient.Create(item.SourceServer);
+                    using var dst = FileClient.Create(item.TargetServer);
+                    await src.Connect(ct);
+                    await dst.Connect(ct);
+                    var info = await src.GetFileInfo(item.SourceName, ct)
+                        ?? throw new FileNotFoundException("File not found: " + item.SourceName);
+                    item.Size = info.Size;
+                    mode ??= await Decide(item, info, dst, ct);
+                    if (mode == TargetExist.跳过) return TransferState.Skipped;
+
+                    long offset = mode == TargetExist.续传 ? (await dst.GetFileInfo(item.TargetName, ct))?.Size ?? 0 : 0;
+                    var start = DateTime.Now;
+                    if (Options.Setting.DirectFXP && src is FtpFileClient fs && dst is FtpFileClient fd)
+                    {
+                        await Fxp(fs, fd, item, offset, ct);
+                    }
+                    else
+                    {
+                        await using var input = await src.OpenRead(item.SourceName, offset, ct);
+                        await using (var output = await dst.OpenWrite(item.TargetName, offset > 0, ct))
+                            await Copy(input, output, item, offset, ct);
+                    }
+                    item.Transferred = item.Size;
+                    item.Percent = 1;
+                    item.Speed = (long)((item.Size - offset) / Math.Max((DateTime.Now - start).TotalSeconds, 0.001));
+                    var dir = item.TargetName[..(item.TargetName.LastIndexOf('/') + 1)];
+                    var server = item.TargetServer;
+                    Run(() => Rush.GuiHelper?.ResetFileList(dir, server));
+                    return TransferState.Finished;
+                }
+                catch (Exception) when (ct.IsCancellationRequested)
+                {
+                    return stop.IsCancellationRequested ? TransferState.Queued : TransferState.Stopped;
+                }
+                catch (Exception ex)
+                {
+                    if (item.RetryCount >= Options.Setting.ConnectionRetryNum)
+                    {
+                        item.Error = ex.Message;
+                        return TransferState.Failed;
+                    }
+                    item.RetryCount++;
+                    try { await Task.Delay(TimeSpan.FromSeconds(Options.Setting.ConnectionDelay), ct); }
+                    catch (OperationCanceledException) { return stop.IsCancellationRequested ? TransferState.Queued : TransferState.Stopped; }
+                }
+            }
         }
-    }
 
-    // Shared per direction: each chunk is scheduled after the previous one at the limit's rate.
-    async Task Throttle(TransferType type, int n, CancellationToken ct)
-    {
-        double kb = type switch
+        /// <summary>What to do with the target: asks when it exists; rename loops until a free name.</summary>
+        async Task<TargetExist> Decide(TransferItem item, RushFileInfo source, IFileClient dst, CancellationToken ct)
         {
-            TransferType.Upload => Options.Setting.LocalToServerSpeedLimit,
-            TransferType.Download => Options.Setting.ServerToLocalSpeedLimit,
-            _ => Options.Setting.ServerToServerSpeedLimit
-        };
-        if (kb <= 0) return;
-        TimeSpan wait;
-        lock (_nextSend)
-        {
-            var now = DateTime.UtcNow;
-            var next = _nextSend.TryGetValue(type, out var t) && t > now ? t : now;
-            _nextSend[type] = next + TimeSpan.FromSeconds(n / (kb * 1024));
-            wait = next - now;
+            while (true)
+            {
+                var target = await dst.GetFileInfo(item.TargetName, ct);
+                if (target == null) return TargetExist.覆盖;
+                TargetExist ret;
+                await _askLock.WaitAsync(ct);
+                try
+                {
+                    if (_always is TargetExist always)
+                    {
+                        ret = always;
+                    }
+                    else
+                    {
+                        var answer = await OnUi(() => Rush.GuiHelper.AskFileExistAction(
+                            new TransferFileInfo { Name = item.SourceName, Size = source.Size, Date = source.Date },
+                            new TransferFileInfo { Name = item.TargetName, Size = target.Size, Date = target.Date }));
+                        ret = answer.TaskExist;
+                        if (answer.Always) _always = ret;
+                    }
+                }
+                finally
+                {
+                    _askLock.Release();
+                }
+                if (ret != TargetExist.重命名) return ret;
+                var name = await OnUi(() => Rush.GuiHelper.GetNewFileName(item.TargetName));
+                if (string.IsNullOrEmpty(name)) return TargetExist.跳过;
+                item.TargetName = item.TargetName[..(item.TargetName.LastIndexOf('/') + 1)] + name;
+            }
         }
-        if (wait > TimeSpan.Zero) await Task.Delay(wait, ct);
-    }
 
-    // Server to server straight between two FTP servers; the data channel is protected only with SSLOnFXP.
-    static async Task Fxp(FtpFileClient src, FtpFileClient dst, TransferItem item, long offset, CancellationToken ct)
-    {
-        bool ssl = Options.Setting.SSLOnFXP;
-        foreach (var c in new[] { src, dst })
-            if (c.Server.FTPEnryptMode != FTPEnryptMode.None)
-                await c.Client.Execute(ssl ? "PROT P" : "PROT C", ct);
-        if (ssl && src.Server.FTPEnryptMode != FTPEnryptMode.None)
-            await src.Client.Execute("SSCN ON", ct);
-        var progress = new SyncProgress(p =>
+        async Task Copy(Stream input, Stream output, TransferItem item, long offset, CancellationToken ct)
         {
-            item.Transferred = (long)(item.Size * p.Progress / 100);
-            item.Percent = Math.Clamp(p.Progress / 100, 0, 1);
-        });
-        var status = await src.Client.TransferFile(item.SourceName, dst.Client, item.TargetName, false,
-            offset > 0 ? FtpRemoteExists.Resume : FtpRemoteExists.Overwrite, FtpVerify.None, progress, null, ct);
-        if (status != FtpStatus.Success) throw new IOException("FXP transfer failed: " + item.SourceName);
-    }
-
-    sealed class SyncProgress(Action<FtpProgress> report) : IProgress<FtpProgress>
-    {
-        public void Report(FtpProgress value) => report(value);
-    }
-
-    void Run(Action action)
-    {
-        if (_ctx == null || SynchronizationContext.Current == _ctx)
-        {
-            lock (_lock) action();
+            var buf = new byte[32768];
+            item.Transferred = offset;
+            int n;
+            while ((n = await input.ReadAsync(buf, ct)) > 0)
+            {
+                await Throttle(item.TransferType, n, ct);
+                await output.WriteAsync(buf.AsMemory(0, n), ct);
+                item.Transferred += n;
+                item.Percent = item.Size > 0 ? Math.Min(1, (double)item.Transferred / item.Size) : 1;
+            }
         }
-        else
-        {
-            _ctx.Post(_ => { lock (_lock) action(); }, null);
-        }
-    }
 
-    // Questions to the user run on the manager's thread too.
-    Task<T> OnUi<T>(Func<Task<T>> f)
-    {
-        if (_ctx == null || SynchronizationContext.Current == _ctx) return f();
-        var tcs = new TaskCompletionSource<T>();
-        _ctx.Post(async _ =>
+        // Shared per direction: each chunk is scheduled after the previous one at the limit's rate.
+        async Task Throttle(TransferType type, int n, CancellationToken ct)
         {
-            try { tcs.SetResult(await f()); }
-            catch (Exception ex) { tcs.SetException(ex); }
-        }, null);
-        return tcs.Task;
+            double kb = type switch
+            {
+                TransferType.Upload => Options.Setting.LocalToServerSpeedLimit,
+                TransferType.Download => Options.Setting.ServerToLocalSpeedLimit,
+                _ => Options.Setting.ServerToServerSpeedLimit
+            };
+            if (kb <= 0) return;
+            TimeSpan wait;
+            lock (_nextSend)
+            {
+                var now = DateTime.UtcNow;
+                var next = _nextSend.TryGetValue(type, out var t) && t > now ? t : now;
+                _nextSend[type] = next + TimeSpan.FromSeconds(n / (kb * 1024));
+                wait = next - now;
+            }
+            if (wait > TimeSpan.Zero) await Task.Delay(wait, ct);
+        }
+
+        // Server to server straight between two FTP servers; the data channel is protected only with SSLOnFXP.
+        static async Task Fxp(FtpFileClient src, FtpFileClient dst, TransferItem item, long offset, CancellationToken ct)
+        {
+            bool ssl = Options.Setting.SSLOnFXP;
+            foreach (var c in new[] { src, dst })
+                if (c.Server.FTPEnryptMode != FTPEnryptMode.None)
+                    await c.Client.Execute(ssl ? "PROT P" : "PROT C", ct);
+            if (ssl && src.Server.FTPEnryptMode != FTPEnryptMode.None)
+                await src.Client.Execute("SSCN ON", ct);
+            var progress = new SyncProgress(p =>
+            {
+                item.Transferred = (long)(item.Size * p.Progress / 100);
+                item.Percent = Math.Clamp(p.Progress / 100, 0, 1);
+            });
+            var status = await src.Client.TransferFile(item.SourceName, dst.Client, item.TargetName, false,
+                offset > 0 ? FtpRemoteExists.Resume : FtpRemoteExists.Overwrite, FtpVerify.None, progress, null, ct);
+            // FluentFTP does not check the servers' final replies: the sizes must match.
+            if (status != FtpStatus.Success || (await dst.GetFileInfo(item.TargetName, ct))?.Size != item.Size)
+                throw new IOException("FXP transfer failed: " + item.SourceName);
+        }
+
+        sealed class SyncProgress(Action<FtpProgress> report) : IProgress<FtpProgress>
+        {
+            public void Report(FtpProgress value) => report(value);
+        }
+
+        void Run(Action action)
+        {
+            if (_ctx == null || SynchronizationContext.Current == _ctx)
+            {
+                lock (_lock) action();
+            }
+            else
+            {
+                _ctx.Post(_ => { lock (_lock) action(); }, null);
+            }
+        }
+
+        // Questions to the user run on the manager's thread too.
+        Task<T> OnUi<T>(Func<Task<T>> f)
+        {
+            if (_ctx == null || SynchronizationContext.Current == _ctx) return f();
+            var tcs = new TaskCompletionSource<T>();
+            _ctx.Post(async _ =>
+            {
+                try { tcs.SetResult(await f()); }
+                catch (Exception ex) { tcs.SetException(ex); }
+            }, null);
+            return tcs.Task;
+        }
     }
 }

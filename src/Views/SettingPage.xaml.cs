@@ -522,7 +522,7 @@ public partial class SettingPage : ContentPage
         {
             Id = "VER",
             Title = Options.Lang[L.VERSION],
-            Detail = Rush.GetFTPRushVersion(),
+            Detail = GetFTPRushVersion(),
         });
 
         g4.Add(new SettingItem

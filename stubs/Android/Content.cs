@@ -1,6 +1,7 @@
 // Stands in for Android's intents and content access (Android.Content, Android.Net, Android.Database,
 // Android.Provider): a content provider that serves files of this machine by content:// URI.
 using System.Collections.Generic;
+using System.Linq;
 using Android.Database;
 
 namespace Android.Content
@@ -71,7 +72,7 @@ namespace Android.Content
 
         public override string ToString()
         {
-            var text = $"{Action} {Data} {Type}";
+            var text = string.Join(" ", new object[] { Action, Data, Type }.Where(part => part != null));
             if (GetParcelableExtra(ExtraStream) is Java.Lang.Object stream) text += " " + stream;
             if (GetParcelableArrayListExtra(ExtraStream) is { } streams) text += " " + string.Join(" ", streams);
             if (GetParcelableExtra(ExtraIntent) is Intent inner) text += " -> " + inner;
@@ -121,13 +122,11 @@ namespace Android.Content
         {
             var path = Find(uri);
             if (path == null) return null;
-            projection ??= new[] { Android.Provider.IOpenableColumns.DisplayName, Android.Provider.IOpenableColumns.Size, "_data" };
             var cursor = new MatrixCursor(projection);
             cursor.AddRow(System.Array.ConvertAll(projection, column => column switch
             {
                 Android.Provider.IOpenableColumns.DisplayName => System.IO.Path.GetFileName(path),
-                Android.Provider.IOpenableColumns.Size => new System.IO.FileInfo(path).Length,
-                "_data" => (object)path,
+                "_data" => path,
                 _ => null
             }));
             return cursor;
@@ -209,6 +208,5 @@ namespace Android.Provider
     public interface IOpenableColumns
     {
         const string DisplayName = "_display_name";
-        const string Size = "_size";
     }
 }

@@ -27,7 +27,7 @@ namespace Android
             DispatcherProvider.SetCurrent(Loop);
             // Essentials' defaults throw without a platform; their setters are internal.
             const BindingFlags Internal = BindingFlags.Static | BindingFlags.NonPublic;
-            typeof(MainThread).GetMethod("SetCustomImplementation", Internal).Invoke(null, new object[] { (Func<bool>)(() => Loop.IsCurrent), (Action<Action>)Loop.Dispatch });
+            typeof(MainThread).GetMethod("SetCustomImplementation", Internal).Invoke(null, new object[] { (Func<bool>)(() => Loop.IsCurrent), (Action<Action>)(a => Loop.Dispatch(a)) });
             typeof(Launcher).GetMethod("SetDefault", Internal).Invoke(null, new object[] { new DeviceLauncher() });
             typeof(Share).GetMethod("SetDefault", Internal).Invoke(null, new object[] { new DeviceShare() });
         }
