@@ -121,7 +121,7 @@ public class TransferTests : IDisposable
         await src.TraverseDir(["tree/"], dst, null, false);
         await Ended(3);
 
-        Assert.Equal(3, M.SuccessItems.Count);
+        Assert.True(M.SuccessItems.Count == 3, string.Join("; ", M.FailedItems.Select(i => i.Error).Concat(_gui.Messages)));
         Assert.True(M.SuccessItems.All(i => i.Percent == 1 && i.Transferred == i.Size && i.Size > 0 && i.Speed > 0));
         foreach (var f in files) Assert.Equal(File.ReadAllBytes(s + f), File.ReadAllBytes(d + f));
         Assert.True(Directory.Exists(d + "tree/empty"));

@@ -95,6 +95,8 @@ namespace FTPRushCore.Transfer
 
         public void ResetSuccessfulItemRange(IEnumerable<TransferItem> items) => Reset(items, SuccessItems);
 
+        public void ResetSkippedItemRange(IEnumerable<TransferItem> items) => Reset(items, SkippedItems);
+
         /// <summary>Speed of each running item since the last call.</summary>
         public void RefreshSpeed()
         {
