@@ -11,17 +11,17 @@ internal static class Device
 {
     public static string Storage { get; private set; }
 
-    /// <summary>Starts the app as the launcher does, on new storage that prepare may fill first.</summary>
-    public static AppShell Start(Action<string> prepare = null, bool allFilesAccess = true)
+    /// <summary>Starts the app as the launcher (or another app, with intent) does, on new storage that prepare may fill first (or on storage again).</summary>
+    public static AppShell Start(Action<string> prepare = null, bool allFilesAccess = true, string storage = null, Func<Android.Content.Intent> intent = null)
     {
         Phone.Reset();
-        Storage = Path.Combine(Path.GetTempPath(), "rush-phone-" + Guid.NewGuid().ToString("N"));
+        Storage = storage ?? Path.Combine(Path.GetTempPath(), "rush-phone-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Storage);
         Environment.SetEnvironmentVariable("FTPRUSH_STORAGE", Storage);
         Environment.SetEnvironmentVariable("HOME", Storage);
         prepare?.Invoke(Storage);
         Phone.AllFilesAccess = allFilesAccess;
-        Phone.Launch();
+        Phone.Launch(intent?.Invoke());
         if (allFilesAccess) Until(() => App.GetPage(PageType.Misc) != null);
         return Phone.Run(() => (AppShell)Application.Current.Windows[0].Page);
     }

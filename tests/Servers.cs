@@ -6,15 +6,18 @@ namespace FTPRushMaui.Tests;
 
 /// <summary>
 /// Real servers on 127.0.0.1, started on first use and stopped when the test process ends:
-/// vsftpd (one per encryption mode, sharing one root; anonymous and the local user User, which
-/// is created with useradd, so this needs root), rclone serve sftp and rclone serve webdav
+/// vsftpd (one per encryption mode, sharing one root; anonymous and the local user User, made
+/// with useradd as a uid-0 alias so it may write wherever the tests (root) made folders; removed
+/// at the end), rclone serve sftp and rclone serve webdav
 /// (http and https sharing one root). Each call returns a fresh Server entry (LoginType Normal)
 /// and the server's root folder on disk; for FTP the user's home is that folder itself, for
 /// SFTP/WebDAV (and anonymous FTP) it is "/".
 /// </summary>
 internal static class Servers
 {
-    public const string User = "rushtest", Pass = "rush-pass";
+    // One user per test process: helpers' runs at the same time would delete each other's.
+    public static readonly string User = "rush" + Environment.ProcessId;
+    public const string Pass = "rush-pass";
     private static readonly string Base = Path.Combine(Path.GetTempPath(), "rush-servers-" + Environment.ProcessId);
     private static readonly Dictionary<string, int> Ports = new();
     private static readonly string Alive = $"kill -0 {Environment.ProcessId} 2>/dev/null";
@@ -23,7 +26,7 @@ internal static class Servers
     static Servers()
     {
         Directory.CreateDirectory(Base);
-        Process.Start("/bin/sh", ["-c", $"while {Alive}; do sleep 1; done; sleep 2; userdel {User} 2>/dev/null; rm -rf {Base}"]);
+        Process.Start("/bin/sh", ["-c", $"while {Alive}; do sleep 1; done; sleep 2; userdel -f {User} 2>/dev/null; rm -rf {Base}"]);
     }
 
     public static (Server Server, string Root) Ftp(FTPEnryptMode mode = FTPEnryptMode.None)
@@ -31,7 +34,8 @@ internal static class Servers
         string root = Folder("ftp");
         int port = Start("ftp" + mode, p =>
         {
-            Shell($"id {User} >/dev/null 2>&1 || useradd -M -s /bin/bash {User}; usermod -d {root} {User}; echo {User}:{Pass} | chpasswd; chown {User} {root}");
+            if (!Ports.Keys.Any(k => k.StartsWith("ftp")))
+                Shell($"userdel -f {User} 2>/dev/null; useradd -o -u 0 -g 0 -M -d {root} -s /bin/bash {User}; echo {User}:{Pass} | chpasswd");
             Cert("");
             string conf = Path.Combine(Base, $"vsftpd-{mode}.conf");
             File.WriteAllText(conf, $"""
@@ -47,6 +51,7 @@ internal static class Servers
                 anon_root={root}
                 no_anon_password=YES
                 local_enable=YES
+                local_root={root}
                 write_enable=YES
                 local_umask=022
                 pasv_promiscuous=YES
@@ -82,7 +87,7 @@ internal static class Servers
         return (Site(ServerProtocol.HTTPS, port, https), root);
     }
 
-    private static string Rclone => $"--user {User} --pass {Pass} --dir-cache-time 0s --vfs-cache-mode writes --cache-dir {Base}/cache --config {Base}/rclone.conf";
+    private static string Rclone => $"--user {User} --pass {Pass} --dir-cache-time 0s --config {Base}/rclone.conf";
 
     private static Server Site(ServerProtocol protocol, int port, bool https = false, FTPEnryptMode mode = FTPEnryptMode.None)
     {

@@ -44,7 +44,11 @@ public class TransferTests : IDisposable
             Assert.True(sw.Elapsed.TotalSeconds < seconds, "timed out");
     }
 
-    private Task Ended(int n) => Until(() => M.SuccessItems.Count + M.FailedItems.Count + M.SkippedItems.Count >= n && !M.IsActive);
+    private async Task Ended(int n)
+    {
+        await Until(() => M.SuccessItems.Count + M.FailedItems.Count + M.SkippedItems.Count >= n && !M.IsActive);
+        Console.WriteLine("DBG " + string.Join("; ", M.FailedItems.Select(i => i.Error).Concat(_gui.Messages)));
+    }
 
     private static byte[] Data(int n)
     {

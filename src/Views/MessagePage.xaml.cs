@@ -14,11 +14,11 @@ public partial class MessagePage : PopupPage
 
         // Tapping outside the box closes it, as the button does.
         CloseWhenBackgroundIsClicked = true;
-        CancelButton.Text = Options.Lang[L.c_0089_Cancel];
     }
 
     public void Set(string strTitle, string strText)
     {
+        CancelButton.Text = Options.Lang[L.c_0089_Cancel];
         title.Text = strTitle;
         text.Text = strText;
     }

@@ -24,9 +24,7 @@ public partial class QueuedFilePage : ContentPage
         // nothing selected this hides the toolbar at start.
         SetButtonState(true);
 
-        this._startProcess.Text = Options.Lang[L.STR_TB_START]; //시작
-        this._stopProcess.Text = Options.Lang[L.STR_TB_STOP]; //중지
-        this._clear.Text = Options.Lang[L.DIALOG_HEADER_CLEAR_LIST]; //목록 비우기
+        SetLanguage();
 
         this._startProcess.Command = new Command(this.StartProcess);
         this._stopProcess.Command = new Command(this.StopProcess);
@@ -171,6 +169,9 @@ public partial class QueuedFilePage : ContentPage
     public void SetLanguage()
     {
         this.Title = Options.Lang[L.STR_MENU_TQUEUE]; //전송목록
+        this._startProcess.Text = Options.Lang[L.STR_TB_START]; //시작
+        this._stopProcess.Text = Options.Lang[L.STR_TB_STOP]; //중지
+        this._clear.Text = Options.Lang[L.DIALOG_HEADER_CLEAR_LIST]; //목록 비우기
     }
     
     public async void OnMoreClicked(object? sender, EventArgs e)

@@ -116,7 +116,7 @@ namespace FTPRushMaui.Views
 		{
 			if (sender == ButtonConnect || sender == ButtonOK)
 			{
-				if (entryName.Text == String.Empty)
+				if (string.IsNullOrEmpty(entryName.Text))
 				{
 					Rush.ReportError(Options.Lang[L.InputName]);
 					return;
@@ -168,7 +168,7 @@ namespace FTPRushMaui.Views
 				ServerProtocol protocol = ProtocolHelper.GetProtocolFromDescription((string)pickerProtocol.SelectedItem);
 				if (ProtocolHelper.HasHostPortUserPass(protocol))
 				{
-					if (entryHost.Text == String.Empty)
+					if (string.IsNullOrEmpty(entryHost.Text))
 					{
 						Rush.ReportError(Options.Lang[L.CheckHOST]);
 						return;

@@ -195,7 +195,7 @@ public partial class SettingPage : ContentPage
     /// </summary>
     public void SetLanguage()
     {
-        this.Title = Options.Lang[L.SETTING];
+        this.Title = Options.Lang[L.Options];
         // groups
         {
             if (_groups.Count >= 1)
@@ -592,11 +592,7 @@ public partial class SettingPage : ContentPage
                 break;
         }
 
-        // Toggling REMEMBER_LOCAL to off changes the setting in memory but skips Save here; every
-        // other switch, and turning REMEMBER_LOCAL on, saves at once. If only REMEMBER_LOCAL is
-        // off, the change persists only when a later save runs.
-        if (Options.Setting.RememberLocalFolder || item.Id != "REMEMBER_LOCAL")
-            Options.Save();
+        Options.Save();
 
         // The switch is bound TwoWay to IsOn, so this assignment usually matches the value the
         // binding already wrote. LoadValue also sets IsOn, which can raise Toggled again and

@@ -1,5 +1,6 @@
 // Stands in for MAUI's Android layer: the application and activity base classes that start the app
-// and pass the lifecycle to its window, Platform.CurrentActivity and the Android WebViewHandler.
+// and pass the lifecycle to its window, Platform.CurrentActivity, the Android WebViewHandler and the
+// platform's named font sizes (FontSize="Small" in XAML).
 using Android.OS;
 using Android.Runtime;
 using Microsoft.Extensions.DependencyInjection;
@@ -21,10 +22,22 @@ namespace Microsoft.Maui
         {
             Current = this;
             IPlatformApplication.Current = this;
+            Microsoft.Maui.Controls.DependencyService.RegisterSingleton<Microsoft.Maui.Controls.Internals.IFontNamedSizeService>(new FontNamedSizes());
             Services = CreateMauiApp().Services;
             Application = Services.GetRequiredService<IApplication>();
             base.OnCreate();
         }
+    }
+
+    // Android's sizes in sp for the named sizes.
+    class FontNamedSizes : Microsoft.Maui.Controls.Internals.IFontNamedSizeService
+    {
+        public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => size switch
+        {
+            NamedSize.Micro => 10, NamedSize.Small => 14, NamedSize.Medium => 17, NamedSize.Large => 22,
+            NamedSize.Body => 16, NamedSize.Caption => 12, NamedSize.Header => 96, NamedSize.Subtitle => 16, NamedSize.Title => 24,
+            _ => 14,
+        };
     }
 
     // Lifecycle as MAUI maps it on Android: create → Created, resume → Activated, pause → Deactivated,
