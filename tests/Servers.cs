@@ -65,6 +65,7 @@ internal static class Servers
                 force_local_logins_ssl=NO
                 require_ssl_reuse=NO
                 ssl_ciphers=HIGH
+                delay_failed_login=0
 
                 """);
             return $"vsftpd {conf}";

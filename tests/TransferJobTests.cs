@@ -6,7 +6,6 @@ using FTPRushCore;
 using FTPRushCore.Models;
 using FTPRushCore.Settings;
 using FTPRushCore.Transfer;
-using FTPRushCore.ViewModels;
 using FTPRushMaui.Views;
 using RGPopup.Maui.Services;
 using CheckBox = FTPRushMaui.Controls.CheckBox;
@@ -53,7 +52,7 @@ public class TransferJobTests
         {
             foreach (var f in page.GetViewModel().Items) f.IsSelected = names.Contains(f.Name);
             page.SetButtonState(true);
-            Assert.True(Device.Find<Button>(page, button).IsEnabled, string.Join(",", page.GetViewModel().Items.Select(i => i.Name + i.IsSelected)) + page.GetViewModel().CurrentDir + " other:" + ((FileView)App.GetPage(PageType.First)).GetViewModel().IsConnected + Phone.Errors.Count + string.Join("; ", RGPopup.Maui.Services.PopupNavigation.Instance.PopupStack.Select(p => p.GetType().Name + ((p as MessagePage)?.FindByName("text") as Label)?.Text)));
+            Assert.True(Device.Find<Button>(page, button).IsEnabled);
         });
         Device.Click(page, button);
     }
@@ -109,6 +108,7 @@ public class TransferJobTests
         File.WriteAllText(local + "/d/e/f.txt", "f");
         File.WriteAllText(remote + "/down.txt", "down");
         Select(second, "Button_Transfer", "a.bin", "d");
+        Device.Until(() => M.SuccessItems.Count == 2);
         Select(first, "Button_Transfer", "down.txt");
         Device.Until(() => M.SuccessItems.Count == 3);
         Assert.Equal(300000, new FileInfo(remote + "/a.bin").Length);
@@ -141,7 +141,7 @@ public class TransferJobTests
             File.WriteAllText($"{remote}/a{i}", i == 2 ? "new con" : "old");
         }
         Select(second, "Button_Transfer", "a1", "a2", "a3", "a4", "a5", "a6");
-        Assert.Equal(remote + "/a1", Device.Find<Label>(Ask(null), "LabelTargetName").Text.Replace("//", "/"));
+        Assert.Equal(remote + "/a1", Device.Find<Label>(Ask(null), "LabelTargetName").Text);
         Ask("Resume");
         Ask("Rename");
         var rename = Device.Popup<RenamePage>();

@@ -230,8 +230,9 @@ public class TransferTests : IDisposable
         sw.Restart();
         var items = Enumerable.Range(0, 3).Select(i => TransferManager.NewItem(Server.Local, local, server, dir + i)).ToList();
         M.Add(items, false);
-        while (M.SuccessItems.Count < 4 || M.IsActive)
+        while (M.SuccessItems.Count + M.FailedItems.Count < 4 || M.IsActive)
         {
+            Assert.True(sw.Elapsed.TotalSeconds < 60, "timed out");
             most = Math.Max(most, items.Count(i => i.TransferState == TransferState.Transfering));
             M.RefreshSpeed();
             await Task.Delay(20);

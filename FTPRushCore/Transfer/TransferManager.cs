@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Text.RegularExpressions;
 using FluentFTP;
 using FTPRushCore.Models;
 using FTPRushCore.Protocol;
@@ -38,6 +39,13 @@ namespace FTPRushCore.Transfer
         public ObservableCollection<TransferItem> SkippedItems { get; } = new();
 
         public event PropertyChangedEventHandler PropertyChanged;
+
+        // An item deleted from the queue while it runs is stopped.
+        TransferManager() => QueueItems.CollectionChanged += (s, e) =>
+        {
+            foreach (TransferItem item in e.OldItems ?? Array.Empty<TransferItem>())
+                lock (_lock) if (_running.ContainsKey(item)) item.Cancel();
+        };
 
         public bool IsActive
         {
@@ -360,31 +368,36 @@ namespace FTPRushCore.Transfer
             if (wait > TimeSpan.Zero) await Task.Delay(wait, ct);
         }
 
-        // Server to server straight between two FTP servers; the data channel is protected only with SSLOnFXP.
+        // FXP: the target listens (PASV), the source sends to it (PORT). The data channel is
+        // protected only with SSLOnFXP (the source is asked to be the TLS client, SSCN).
         static async Task Fxp(FtpFileClient src, FtpFileClient dst, TransferItem item, long offset, CancellationToken ct)
         {
+            AsyncFtpClient s = src.Client, d = dst.Client;
             bool ssl = Options.Setting.SSLOnFXP;
             foreach (var c in new[] { src, dst })
                 if (c.Server.FTPEnryptMode != FTPEnryptMode.None)
-                    await c.Client.Execute(ssl ? "PROT P" : "PROT C", ct);
-            if (ssl && src.Server.FTPEnryptMode != FTPEnryptMode.None)
-                await src.Client.Execute("SSCN ON", ct);
-            var progress = new SyncProgress(p =>
+                    Ok(await c.Client.Execute(ssl ? "PROT P" : "PROT C", ct));
+            if (ssl) await s.Execute("SSCN ON", ct);
+            Ok(await s.Execute("TYPE I", ct));
+            Ok(await d.Execute("TYPE I", ct));
+            var pasv = Ok(await d.Execute("PASV", ct));
+            Ok(await s.Execute("PORT " + Regex.Match(pasv.Message, @"\d+,\d+,\d+,\d+,\d+,\d+").Value, ct));
+            if (offset > 0) Ok(await s.Execute("REST " + offset, ct));
+            Ok(await s.Execute("RETR " + item.SourceName, ct));
+            Ok(await d.Execute((offset > 0 ? "APPE " : "STOR ") + item.TargetName, ct));
+            var done = Task.WhenAll(s.GetReply(ct), d.GetReply(ct));
+            // Progress: the target's size read through a third connection.
+            using var probe = FileClient.Create(dst.Server);
+            await probe.Connect(ct);
+            while (await Task.WhenAny(done, Task.Delay(1000, ct)) != done)
             {
-                item.Transferred = (long)(item.Size * p.Progress / 100);
-                item.Percent = Math.Clamp(p.Progress / 100, 0, 1);
-            });
-            var status = await src.Client.TransferFile(item.SourceName, dst.Client, item.TargetName, false,
-                offset > 0 ? FtpRemoteExists.Resume : FtpRemoteExists.Overwrite, FtpVerify.None, progress, null, ct);
-            // FluentFTP does not check the servers' final replies: the sizes must match.
-            if (status != FtpStatus.Success || (await dst.GetFileInfo(item.TargetName, ct))?.Size != item.Size)
-                throw new IOException("FXP transfer failed: " + item.SourceName);
+                item.Transferred = (await probe.GetFileInfo(item.TargetName, ct))?.Size ?? 0;
+                item.Percent = item.Size > 0 ? Math.Min(1, (double)item.Transferred / item.Size) : 0;
+            }
+            foreach (var reply in await done) Ok(reply);
         }
 
-        sealed class SyncProgress(Action<FtpProgress> report) : IProgress<FtpProgress>
-        {
-            public void Report(FtpProgress value) => report(value);
-        }
+        static FtpReply Ok(FtpReply reply) => reply.Success ? reply : throw new IOException(reply.Code + " " + reply.Message);
 
         void Run(Action action)
         {

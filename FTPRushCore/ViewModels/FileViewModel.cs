@@ -70,15 +70,16 @@ namespace FTPRushCore.ViewModels
                 if (answer == null || answer.Item1 == null && answer.Item2 == null) return false;
                 s.Username = answer.Item1;
                 s.Password = answer.Item2;
+                // The prompt's "always" box: the answer stays in the server entry.
                 if (server.RememberAskPass)
                 {
                     server.Username = answer.Item1;
                     server.Password = answer.Item2;
                 }
             }
-            _client = FileClient.Create(s);
             bool ok = await Run(Options.Lang[L.Connect] + " " + (s.Host ?? s.Name), async ct =>
             {
+                _client = FileClient.Create(s);
                 await _client.Connect(ct);
                 Server = s;
                 IsConnected = true;
