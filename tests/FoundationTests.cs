@@ -7,26 +7,11 @@ using Xunit;
 
 namespace FTPRushMaui.Tests;
 
-/// <summary>An IFileHelper whose setting folder is a temporary folder; the rest is unused here.</summary>
-internal class TempFileHelper : IFileHelper
-{
-    public string Folder = Path.Combine(Path.GetTempPath(), "rush-" + Guid.NewGuid().ToString("N")) + "/";
-    public string GetSettingFolder() => Folder;
-    public string GetDefaultStartFolder() => "/";
-    public string GetRootFolder() => Folder;
-    public void OpenFile(string filename) { }
-    public void ShareFile(string filename) { }
-    public void OpenUrl(string url) { }
-    public string GetBaseUrl() => null;
-    public Task<List<string>> PickImageAsync() => Task.FromResult<List<string>>(null);
-    public Task<List<string>> PickFileAsync() => Task.FromResult<List<string>>(null);
-}
-
 [Collection("core-static")]
 public class FoundationTests : IDisposable
 {
     private readonly IFileHelper _oldHelper = Rush.FileHelper;
-    private readonly TempFileHelper _helper = new();
+    private readonly TestFiles _helper = new();
 
     public FoundationTests() => Rush.FileHelper = _helper;
 
@@ -35,7 +20,7 @@ public class FoundationTests : IDisposable
         Rush.FileHelper = _oldHelper;
         Options.Setting = new Setting();
         Options.LoadLang("English");
-        if (Directory.Exists(_helper.Folder)) Directory.Delete(_helper.Folder, true);
+        if (Directory.Exists(_helper.Root)) Directory.Delete(_helper.Root, true);
     }
 
     [Theory]

@@ -44,11 +44,7 @@ public class TransferTests : IDisposable
             Assert.True(sw.Elapsed.TotalSeconds < seconds, "timed out");
     }
 
-    private async Task Ended(int n)
-    {
-        await Until(() => M.SuccessItems.Count + M.FailedItems.Count + M.SkippedItems.Count >= n && !M.IsActive);
-        Console.WriteLine("DBG " + string.Join("; ", M.FailedItems.Select(i => i.Error).Concat(_gui.Messages)));
-    }
+    private Task Ended(int n) => Until(() => M.SuccessItems.Count + M.FailedItems.Count + M.SkippedItems.Count >= n && !M.IsActive);
 
     private static byte[] Data(int n)
     {
@@ -275,7 +271,9 @@ public class TransferTests : IDisposable
             TargetName = _files.Root + "/p.bin", TransferType = TransferType.Download, TransferState = TransferState.Transfering
         };
 
-        Assert.Equal(TransferState.Finished, await M.LoadFile(Item()));
+        Directory.CreateDirectory(_files.Root);
+        var first = Item();
+        Assert.True(await M.LoadFile(first) == TransferState.Finished, first.Error);
         Assert.Equal(File.ReadAllBytes(dir + "p.bin"), File.ReadAllBytes(_files.Root + "/p.bin"));
 
         Options.Setting.ServerToLocalSpeedLimit = 32;

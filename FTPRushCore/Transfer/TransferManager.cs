@@ -170,6 +170,7 @@ namespace FTPRushCore.Transfer
         async Task Walk(IFileClient src, IFileClient dst, string srcDir, string dstDir, List<TransferItem> items)
         {
             await dst.CreateDirectory(dstDir);
+            Cache.DirectoryCache.Instance().AddDir(dstDir.TrimEnd('/'), DateTime.Now, dst.Server);
             foreach (var f in await src.ListDir(srcDir))
             {
                 if (f.Name is "." or "..") continue;
@@ -277,6 +278,7 @@ namespace FTPRushCore.Transfer
                     item.Speed = (long)((item.Size - offset) / Math.Max((DateTime.Now - start).TotalSeconds, 0.001));
                     var dir = item.TargetName[..(item.TargetName.LastIndexOf('/') + 1)];
                     var server = item.TargetServer;
+                    Cache.DirectoryCache.Instance().AddFile(item.TargetName, item.Size, DateTime.Now, server);
                     Run(() => Rush.GuiHelper?.ResetFileList(dir, server));
                     return TransferState.Finished;
                 }
