@@ -7,8 +7,8 @@ namespace FTPRushMaui.Tests;
 /// <summary>
 /// Real servers on 127.0.0.1, started on first use and stopped when the test process ends:
 /// vsftpd (one per encryption mode, sharing one root; anonymous and the local user User, made
-/// with useradd as a uid-0 alias so it may write wherever the tests (root) made folders; removed
-/// at the end), rclone serve sftp and rclone serve webdav
+/// with useradd and removed at the end; User owns the root, and the process umask is 0 so User
+/// may write wherever the tests made folders), rclone serve sftp and rclone serve webdav
 /// (http and https sharing one root). Each call returns a fresh Server entry (LoginType Normal)
 /// and the server's root folder on disk; for FTP the user's home is that folder itself, for
 /// SFTP/WebDAV (and anonymous FTP) it is "/".
@@ -25,6 +25,7 @@ internal static class Servers
     // The test host may be killed without running exit handlers, so shells watch it instead.
     static Servers()
     {
+        umask(0);
         Directory.CreateDirectory(Base);
         Process.Start("/bin/sh", ["-c", $"while {Alive}; do sleep 1; done; sleep 2; userdel -f {User} 2>/dev/null; rm -rf {Base}"]);
     }
@@ -35,7 +36,7 @@ internal static class Servers
         int port = Start("ftp" + mode, p =>
         {
             if (!Ports.Keys.Any(k => k.StartsWith("ftp")))
-                Shell($"userdel -f {User} 2>/dev/null; useradd -o -u 0 -g 0 -M -d {root} -s /bin/bash {User}; echo {User}:{Pass} | chpasswd");
+                Shell($"userdel -f {User} 2>/dev/null; useradd -M -d {root} -s /bin/bash {User}; echo {User}:{Pass} | chpasswd; chown {User} {root}; chmod 755 {root}");
             Cert("");
             string conf = Path.Combine(Base, $"vsftpd-{mode}.conf");
             File.WriteAllText(conf, $"""
@@ -53,7 +54,7 @@ internal static class Servers
                 local_enable=YES
                 local_root={root}
                 write_enable=YES
-                local_umask=022
+                local_umask=000
                 pasv_promiscuous=YES
                 port_promiscuous=YES
                 ssl_enable={(mode == FTPEnryptMode.None ? "NO" : "YES")}
@@ -113,6 +114,9 @@ internal static class Servers
             Shell($"openssl req -x509 -newkey rsa:2048 -nodes -keyout {Base}/key.pem -out {Base}/cert.pem -days 2 -subj /CN=127.0.0.1 2>/dev/null");
         return text;
     }
+
+    [System.Runtime.InteropServices.DllImport("libc")]
+    private static extern int umask(int mask);
 
     private static int Start(string name, Func<int, string> command)
     {
