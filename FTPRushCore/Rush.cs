@@ -15,13 +15,11 @@ namespace FTPRushCore
         public static IFileHelper FileHelper { get; set; }
         public static IGuiHelper GuiHelper { get; set; }
         public static DeviceOS DeviceOS { get; private set; }
-        public static ProgramType ProgramType { get; private set; }
 
         /// <summary>Stores the device and loads the saved settings and language (FileHelper must be set).</summary>
         public static void Initialize(DeviceOS os, ProgramType type)
         {
             DeviceOS = os;
-            ProgramType = type;
             Options.Load();
         }
 

@@ -6,7 +6,6 @@ namespace FTPRushCore.Models
     /// <summary>One file to copy from SourceServer/SourceName to TargetServer/TargetName.</summary>
     public class TransferItem : INotifyPropertyChanged
     {
-        private static int _lastId;
         private readonly CancellationTokenSource _cts = new();
         private TransferState _state;
         private long _size, _transferred, _speed;
@@ -16,7 +15,6 @@ namespace FTPRushCore.Models
 
         public event PropertyChangedEventHandler PropertyChanged;
 
-        public int Id { get; } = Interlocked.Increment(ref _lastId);
         public Server SourceServer { get; set; }
         public Server TargetServer { get; set; }
         public string SourceName { get; set; }

@@ -68,27 +68,20 @@ namespace FTPRushCore.Protocol
 
         public Task Rename(string from, string to) => Client.Rename(from.TrimEnd('/'), to.TrimEnd('/'));
 
-        public async Task<Stream> OpenRead(string path, long offset, CancellationToken ct)
-        {
-            var s = await Client.OpenRead(path, FtpDataType.Binary, offset, true, ct);
-            // Closing the data stream reads the server's reply; a read stopped early gets a failure reply.
-            return new ClosingStream(s, async () =>
-            {
-                try { await ((FtpDataStream)s).CloseAsync(); }
-                catch (Exception) { }
-                await s.DisposeAsync();
-            });
-        }
+        // A read stopped early gets a failure reply, so only a write checks it.
+        public async Task<Stream> OpenRead(string path, long offset, CancellationToken ct) =>
+            Closing(await Client.OpenRead(path, FtpDataType.Binary, offset, true, ct), false);
 
-        public async Task<Stream> OpenWrite(string path, bool append, CancellationToken ct)
+        public async Task<Stream> OpenWrite(string path, bool append, CancellationToken ct) =>
+            Closing(append ? await Client.OpenAppend(path, FtpDataType.Binary, true, ct) : await Client.OpenWrite(path, FtpDataType.Binary, false, ct), true);
+
+        // Closing the data stream reads the server's reply.
+        static Stream Closing(Stream s, bool check) => new ClosingStream(s, async () =>
         {
-            var s = append ? await Client.OpenAppend(path, FtpDataType.Binary, true, ct) : await Client.OpenWrite(path, FtpDataType.Binary, false, ct);
-            return new ClosingStream(s, async () =>
-            {
-                try { await ((FtpDataStream)s).CloseAsync(); }
-                finally { await s.DisposeAsync(); }
-            });
-        }
+            try { await ((FtpDataStream)s).CloseAsync(); }
+            catch (Exception) when (!check) { }
+            finally { await s.DisposeAsync(); }
+        });
 
         public void Dispose() => Client.Dispose();
     }

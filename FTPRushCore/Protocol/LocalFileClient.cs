@@ -31,12 +31,7 @@ namespace FTPRushCore.Protocol
             return Task.FromResult(new DirectoryInfo(dir).EnumerateFileSystemInfos().Select(Info).ToList());
         }
 
-        public Task<RushFileInfo> GetFileInfo(string path, CancellationToken ct = default)
-        {
-            string p = path.Length > 1 ? path.TrimEnd('/') : path;
-            FileSystemInfo fi = File.Exists(p) ? new FileInfo(p) : Directory.Exists(p) ? new DirectoryInfo(p) : null;
-            return Task.FromResult(fi == null ? null : Info(fi));
-        }
+        public Task<RushFileInfo> GetFileInfo(string path, CancellationToken ct = default) => Task.FromResult(Rush.FileInfo(path));
 
         public Task CreateDirectory(string dir) => Run(() => Directory.CreateDirectory(dir));
 

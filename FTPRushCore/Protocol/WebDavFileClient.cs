@@ -85,14 +85,19 @@ namespace FTPRushCore.Protocol
             var req = new HttpRequestMessage(HttpMethod.Get, Url(path));
             if (offset > 0) req.Headers.Range = new RangeHeaderValue(offset, null);
             var r = await Send(req, ct);
-            Check(r);
-            if (offset > 0 && r.StatusCode != HttpStatusCode.PartialContent)
+            try
             {
-                r.Dispose();
-                throw new NotSupportedException("The server does not resume downloads");
+                Check(r);
+                if (offset > 0 && r.StatusCode != HttpStatusCode.PartialContent)
+                    throw new NotSupportedException("The server does not resume downloads");
+                var s = await r.Content.ReadAsStreamAsync(ct);
+                return new ClosingStream(s, () => { r.Dispose(); return Task.CompletedTask; });
             }
-            var s = await r.Content.ReadAsStreamAsync(ct);
-            return new ClosingStream(s, () => { r.Dispose(); return Task.CompletedTask; });
+            catch (Exception)
+            {
+                r.Dispose(); // an unread answer holds its connection
+                throw;
+            }
         }
 
         /// <summary>The PUT body is what the caller writes; disposing ends it and checks the answer.</summary>

@@ -85,7 +85,7 @@ namespace FTPRushCore.Transfer
         public Task TransferLocalDir(string localPath, ViewModels.FileViewModel target)
         {
             var dir = Rush.FormatDir(localPath);
-            return AddDirs(Server.Local, target.Server, [(dir, target.CurrentDir + Rush.GetPathLastPart(dir.TrimEnd('/')) + "/")], false);
+            return AddDirs(Server.Local, target.Server, [(dir, target.CurrentDir + Rush.GetPathLastPart(dir) + "/")], false);
         }
 
         /// <summary>Downloads one item at once (no queue, overwrites) and returns its final state.</summary>
@@ -130,7 +130,6 @@ namespace FTPRushCore.Transfer
                 TargetServer = target,
                 SourceName = sourceName,
                 TargetName = targetName,
-                Name = Rush.GetPathLastPart(sourceName),
                 TransferType = source.Protocol == ServerProtocol.Local ? TransferType.Upload
                     : target.Protocol == ServerProtocol.Local ? TransferType.Download : TransferType.ServerToServer,
                 TransferState = TransferState.Queued
@@ -170,10 +169,9 @@ namespace FTPRushCore.Transfer
         async Task Walk(IFileClient src, IFileClient dst, string srcDir, string dstDir, List<TransferItem> items)
         {
             await dst.CreateDirectory(dstDir);
-            Cache.DirectoryCache.Instance().AddDir(dstDir.TrimEnd('/'), DateTime.Now, dst.Server);
+            Cache.DirectoryCache.Instance().AddDir(dstDir, DateTime.Now, dst.Server);
             foreach (var f in await src.ListDir(srcDir))
             {
-                if (f.Name is "." or "..") continue;
                 if (f.Dir) await Walk(src, dst, srcDir + f.Name + "/", dstDir + f.Name + "/", items);
                 else items.Add(NewItem(src.Server, srcDir + f.Name, dst.Server, dstDir + f.Name));
             }
@@ -276,7 +274,7 @@ namespace FTPRushCore.Transfer
                     item.Transferred = item.Size;
                     item.Percent = 1;
                     item.Speed = (long)((item.Size - offset) / Math.Max((DateTime.Now - start).TotalSeconds, 0.001));
-                    var dir = item.TargetName[..(item.TargetName.LastIndexOf('/') + 1)];
+                    var dir = FileClient.Parent(item.TargetName);
                     var server = item.TargetServer;
                     Cache.DirectoryCache.Instance().AddFile(item.TargetName, item.Size, DateTime.Now, server);
                     Run(() => Rush.GuiHelper?.ResetFileList(dir, server));
@@ -331,7 +329,7 @@ namespace FTPRushCore.Transfer
                 if (ret != TargetExist.重命名) return ret;
                 var name = await OnUi(() => Rush.GuiHelper.GetNewFileName(item.TargetName));
                 if (string.IsNullOrEmpty(name)) return TargetExist.跳过;
-                item.TargetName = item.TargetName[..(item.TargetName.LastIndexOf('/') + 1)] + name;
+                item.TargetName = FileClient.Parent(item.TargetName) + name;
             }
         }
 

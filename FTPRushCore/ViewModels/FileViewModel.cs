@@ -50,8 +50,6 @@ namespace FTPRushCore.ViewModels
         public SortType SortType { get; private set; }
         public string Title { get; private set; }
 
-        internal IFileClient Client => _client;
-
         private string Root => IsLocal ? Rush.FormatDir(Rush.FileHelper.GetRootFolder()) : "/";
 
         public void SetTitle()
@@ -217,7 +215,7 @@ namespace FTPRushCore.ViewModels
         {
             string remembered = _isFirst ? Options.Setting.FirstLocalFolder : Options.Setting.SecondLocalFolder;
             if (!_shareMode && Options.Setting.RememberLocalFolder && Directory.Exists(remembered)) return Rush.FormatDir(remembered);
-            string home = Rush.FormatDir(Rush.FileHelper.GetRootFolder() + Rush.FileHelper.GetDefaultStartFolder());
+            string home = _client.HomeDir;
             Directory.CreateDirectory(home);
             return home;
         }
