@@ -18,7 +18,6 @@ internal static class Device
         Storage = storage ?? Path.Combine(Path.GetTempPath(), "rush-phone-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Storage);
         Environment.SetEnvironmentVariable("FTPRUSH_STORAGE", Storage);
-        Environment.SetEnvironmentVariable("HOME", Storage);
         prepare?.Invoke(Storage);
         Phone.AllFilesAccess = allFilesAccess;
         Phone.Launch(intent?.Invoke());

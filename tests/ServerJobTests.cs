@@ -78,15 +78,19 @@ public class ServerJobTests
         }
         Assert.False(File.Exists(SiteJson));
 
-        var form = Add(page);
-        Device.Type(form, "entryName", "mine");
-        Device.Type(form, "entryHost", "ftp://bob:secret@example.test:2121");
-        Device.Click(form, "ButtonOK");
-        var s = Assert.Single(Saved(l => l.Count == 2), s => s.Name == "mine");
-        Assert.Equal(("example.test", 2121, "bob", "secret", ServerProtocol.FTP), (s.Host, s.Port, s.Username, s.Password, s.Protocol));
-        Assert.Equal(new[] { "example.test", "2121", "bob", "secret" }, new[] { "entryHost", "entryPort", "entryUser", "entryPass" }.Select(n => Text(form, n)));
-        Assert.Equal(0, Device.PopupCount);
-        Assert.Contains(Items(page), i => i.Name == "mine");
+        // The typed port stays after the protocol and encryption pickers are set from the scheme.
+        foreach (var (url, port) in new[] { ("ftp", 2121), ("ftps", 2990), ("ftpes", 2122), ("https", 8443) })
+        {
+            var form = Add(page);
+            Device.Type(form, "entryName", url);
+            Device.Type(form, "entryHost", $"{url}://bob:secret@example.test:{port}");
+            Device.Click(form, "ButtonOK");
+            var s = Assert.Single(Saved(l => l.Any(s => s.Name == url)), s => s.Name == url);
+            Assert.Equal(("example.test", $"{url}://example.test:{port}", "bob", "secret"), (s.Host, s.DisplayText, s.Username, s.Password));
+            Assert.Equal(new[] { "example.test", port.ToString(), "bob", "secret" }, new[] { "entryHost", "entryPort", "entryUser", "entryPass" }.Select(n => Text(form, n)));
+            Assert.Equal(0, Device.PopupCount);
+            Assert.Contains(Items(page), i => i.Name == url);
+        }
     }
 
     [Fact]

@@ -244,6 +244,7 @@ public class TransferJobTests
             foreach (var f in new[] { "x", "y", "z" }) File.WriteAllText($"{sent}/{f}.txt", f);
         }, () => Phone.SendIntent(sent + "/x.txt"));
         string share = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + "/Share/";
+        Assert.StartsWith(Device.Storage + "/Android/data/FTPRushMaui/", share);
         var targets = Device.Popup<SelectShareTargetView>();
         var servers = Phone.Run(() => ((ViewModels.ServersViewModel)targets.BindingContext).Items.ToList());
         Assert.Equal([Server.Local.Name, ftp.Name], servers.Select(s => s.Name));

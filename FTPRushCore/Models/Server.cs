@@ -17,7 +17,7 @@ namespace FTPRushCore.Models
     {
         public static readonly Server Local = new Server { Name = "Local", Protocol = ServerProtocol.Local, Port = 0 };
 
-        private string _name, _host, _username, _password;
+        private string _name = "", _host = "", _username, _password;
         private int _port = 21;
         private ServerProtocol _protocol = ServerProtocol.FTP;
         private LoginType _loginType = LoginType.Normal;

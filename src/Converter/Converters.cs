@@ -13,7 +13,7 @@ public class FuncConverter<T>(Func<T, object> convert) : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => value is T t ? convert(t) : null;
 
-    public virtual object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => throw new NotSupportedException();
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => throw new NotSupportedException();
 }
 
 /// <summary>
@@ -21,10 +21,7 @@ public class FuncConverter<T>(Func<T, object> convert) : IValueConverter
 /// </summary>
 public class BackGroundColorConverter() : FuncConverter<bool>(selected => selected ? Color.FromArgb("#CCE4F7") : Colors.White);
 
-public class NegateBooleanConverter() : FuncConverter<bool>(b => !b)
-{
-    public override object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => value is bool b ? !b : value;
-}
+public class NegateBooleanConverter() : FuncConverter<bool>(b => !b);
 
 /// <summary>
 /// Percent is 0..1.

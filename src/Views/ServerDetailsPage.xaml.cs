@@ -116,7 +116,7 @@ namespace FTPRushMaui.Views
 		{
 			if (sender == ButtonConnect || sender == ButtonOK)
 			{
-				if (string.IsNullOrEmpty(entryName.Text))
+				if (entryName.Text == String.Empty)
 				{
 					Rush.ReportError(Options.Lang[L.InputName]);
 					return;
@@ -129,13 +129,7 @@ namespace FTPRushMaui.Views
 				if (parsedServer.Protocol != ServerProtocol.NONE)
 				{
 					entryHost.Text = parsedServer.Host;
-					// Changing the protocol runs the protocol handler, which resets entryPort; the
-					// parsed port is written after this so it takes precedence.
 					pickerProtocol.SelectedItem = ProtocolHelper.GetProtocolDescription(parsedServer.Protocol);
-					if (parsedServer.Port != -1)
-					{
-						entryPort.Text = parsedServer.Port.ToString();
-					}
 					if (!string.IsNullOrEmpty(parsedServer.Username))
 					{
 						entryUser.Text = parsedServer.Username;
@@ -162,13 +156,19 @@ namespace FTPRushMaui.Views
 							pickerEncrypt.SelectedIndex = 2;
 						}
 					}
+					// Changing the protocol or the encryption runs its handler, which resets entryPort;
+					// the parsed port is written after them so it takes precedence.
+					if (parsedServer.Port != -1)
+					{
+						entryPort.Text = parsedServer.Port.ToString();
+					}
 				}
 
 				// The protocol is read again because the parse above may have changed the picker.
 				ServerProtocol protocol = ProtocolHelper.GetProtocolFromDescription((string)pickerProtocol.SelectedItem);
 				if (ProtocolHelper.HasHostPortUserPass(protocol))
 				{
-					if (string.IsNullOrEmpty(entryHost.Text))
+					if (entryHost.Text == String.Empty)
 					{
 						Rush.ReportError(Options.Lang[L.CheckHOST]);
 						return;

@@ -195,7 +195,7 @@ public partial class SettingPage : ContentPage
     /// </summary>
     public void SetLanguage()
     {
-        this.Title = Options.Lang[L.Options];
+        this.Title = Options.Lang[L.SETTING];
         // groups
         {
             if (_groups.Count >= 1)

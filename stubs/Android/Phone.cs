@@ -46,6 +46,8 @@ namespace Android
                 var types = typeof(Phone).Assembly.GetTypes();
                 if (Application == null)
                 {
+                    // The app's private folder (SpecialFolder.MyDocuments lies under HOME) is in the device's storage.
+                    System.Environment.SetEnvironmentVariable("HOME", Path.Combine(Android.OS.Environment.ExternalStorageDirectory.ToString(), "Android/data/FTPRushMaui"));
                     var appType = types.First(t => t.IsDefined(typeof(ApplicationAttribute)));
                     Application = (Android.App.Application)System.Activator.CreateInstance(appType, IntPtr.Zero, JniHandleOwnership.DoNotTransfer);
                     Application.OnCreate();
