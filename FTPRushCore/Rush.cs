@@ -21,6 +21,7 @@ namespace FTPRushCore
         {
             DeviceOS = os;
             Options.Load();
+            ViewModels.FileViewModel.KeptAnswers.Clear(); // a new run asks again
         }
 
         public static void ReportError(string msg)

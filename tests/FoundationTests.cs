@@ -1,8 +1,6 @@
-using System.Collections.ObjectModel;
 using FTPRushCore;
 using FTPRushCore.Models;
 using FTPRushCore.Settings;
-using Newtonsoft.Json;
 using Xunit;
 
 namespace FTPRushMaui.Tests;
@@ -38,33 +36,6 @@ public class FoundationTests : IDisposable
     }
 
     [Fact]
-    public void Settings_SavedAndReadBackByInitialize()
-    {
-        Options.Setting.ConnectionTimeOut = 12;
-        Options.Setting.DirectFXP = true;
-        Options.Setting.DefaultActionType = ActionType.Transfer;
-        Options.LoadLang("简体中文");
-        Options.Save();
-
-        Options.Setting = new Setting();
-        Options.LoadLang("English");
-        Rush.Initialize(DeviceOS.Android, ProgramType.Maui);
-
-        Assert.Equal(DeviceOS.Android, Rush.DeviceOS);
-        Assert.Equal((12, true, ActionType.Transfer, "简体中文"),
-            (Options.Setting.ConnectionTimeOut, Options.Setting.DirectFXP, Options.Setting.DefaultActionType, Options.Setting.Lang));
-        Assert.Equal("取消", Options.Lang[L.Cancel]);
-    }
-
-    [Fact]
-    public void LoadLang_SwitchesTexts()
-    {
-        Assert.Equal("Cancel", Options.Lang[L.Cancel]);
-        Options.LoadLang(Options.LangList[1]);
-        Assert.Equal("取消", Options.Lang[L.Cancel]);
-    }
-
-    [Fact]
     public void LangFiles_TranslateEveryKey()
     {
         foreach (var file in new[] { "en", "zh-CN" })
@@ -86,23 +57,5 @@ public class FoundationTests : IDisposable
         Assert.False(a.IsSameServer(b));
         Assert.False(a.IsSameServer(null));
         Assert.True(Server.Local.IsSameServer(Server.Local));
-    }
-
-    [Fact]
-    public void Server_RoundTripsThroughSiteJson()
-    {
-        var list = new ObservableCollection<Server>
-        {
-            new() { Name = "n", Host = "h", Port = 990, Protocol = ServerProtocol.FTP, FTPEnryptMode = FTPEnryptMode.OnlyData,
-                    LoginType = LoginType.Ask, Username = "u", Password = "p", IsSelected = true },
-        };
-        string json = JsonConvert.SerializeObject(list);
-        var s = JsonConvert.DeserializeObject<ObservableCollection<Server>>(json)[0];
-
-        Assert.DoesNotContain("IsSelected", json);
-        Assert.DoesNotContain("ItSelf", json);
-        Assert.Equal(("n", "h", 990, FTPEnryptMode.OnlyData, LoginType.Ask, "p", false),
-            (s.Name, s.Host, s.Port, s.FTPEnryptMode, s.LoginType, s.Password, s.IsSelected));
-        Assert.Equal("ftps://h:990", s.DisplayText);
     }
 }

@@ -84,14 +84,16 @@ public class OptionJobTests
     }
 
     [Fact]
-    public void Settings_MaxTransfersAndSpeedLimitAct()
+    public void Settings_MaxTransfersSpeedLimitAndRetriesAct()
     {
         Device.Start();
         Number("MAXTRANSFER", "1");
         Number("LOCAL2SVR", "64");
+        Number("MAXRETRY", "1");
+        Number("DELAYTIME", "-1");
         var (pane, dir) = Local();
         Directory.CreateDirectory(dir + "dst");
-        foreach (var n in new[] { "a.bin", "b.bin" }) File.WriteAllBytes(dir + n, new byte[64 * 1024]);
+        foreach (var n in new[] { "a.bin", "b.bin", "c.bin" }) File.WriteAllBytes(dir + n, new byte[64 * 1024]);
         var first = Device.Page<FileView>(PageType.First);
         Phone.Run(() => App.SetFirstPageMode(true));
         Device.Until(() => first.GetViewModel().CurrentDir == dir);
@@ -104,6 +106,7 @@ public class OptionJobTests
             foreach (var f in pane.GetViewModel().Items) f.IsSelected = f.Name.EndsWith(".bin");
             pane.SetButtonState(true);
         });
+        File.Delete(dir + "c.bin"); // gone after the listing: retried once (a negative delay waits nothing), then failed
 
         var sw = Stopwatch.StartNew();
         Device.Click(pane, "Button_Transfer");
@@ -112,9 +115,10 @@ public class OptionJobTests
         Device.Until(() =>
         {
             most = Math.Max(most, items.Count(i => i.TransferState == TransferState.Transfering));
-            return items.All(i => i.TransferState == TransferState.Finished);
+            return items.All(i => i.TransferState is TransferState.Finished or TransferState.Failed) && !m.IsActive;
         });
-        Assert.Equal(2, items.Count);
+        Assert.Equal(3, items.Count);
+        Assert.Equal((TransferState.Failed, 1), items.Where(i => i.Name == "c.bin").Select(i => (i.TransferState, i.RetryCount)).Single());
         Assert.Equal(1, most);
         Assert.InRange(sw.Elapsed.TotalSeconds, 1.2, 10); // 128 KB at 64 KB/s, the first chunk at once
         Assert.Equal(64 * 1024, new FileInfo(dir + "dst/b.bin").Length);
@@ -143,6 +147,7 @@ public class OptionJobTests
         var chosen = Texts(shell);
         Assert.All(english.Zip(chosen), p => Assert.NotEqual(p.First, p.Second));
         Assert.Equal("简体中文", Options.Setting.Lang);
+        Assert.Equal(Options.Lang[L.Options], Phone.Run(() => Device.Page<SettingPage>(PageType.Misc).Title));
 
         Assert.Equal(chosen, Texts(Device.Start(storage: Device.Storage)));
     }

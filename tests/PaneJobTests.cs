@@ -83,6 +83,17 @@ public class PaneJobTests
         Device.Start(storage: Device.Storage);
         v = Local;
         Device.Until(() => Names(v).SequenceEqual(["..", "sub", "b.txt", "a.txt", "d.txt"]));
+
+        // A folder removed on the server after the listing: the reason is shown and the pane stays (vsftpd lists it as empty).
+        var (ftp, root) = Servers.Ftp();
+        var remote = Connect(ftp);
+        string gone = "gone" + Id();
+        Directory.CreateDirectory(root + "/" + gone);
+        Reload(remote);
+        Directory.Delete(root + "/" + gone);
+        Tap(remote, gone);
+        Assert.Contains(gone, Device.Find<Label>(Device.Popup<MessagePage>(), "text").Text);
+        Assert.Equal(root + "/", Dir(remote));
     }
 
     [Fact]
@@ -277,5 +288,13 @@ public class PaneJobTests
         Phone.WaitIdle();
         Assert.Equal(2, Sent(Android.Content.Intent.ActionView));
         Assert.Equal(0, Device.PopupCount);
+
+        // A file removed on the server after the listing: the reason is shown once the loading popup is gone.
+        File.Delete(root + "/" + name);
+        Options.Setting.ConnectionRetryNum = 0;
+        Tap(remote, name);
+        Assert.Contains(name, Device.Find<Label>(Device.Popup<MessagePage>(), "text").Text);
+        Assert.Equal(1, Device.PopupCount);
+        Assert.Equal(2, Sent(Android.Content.Intent.ActionView));
     }
 }

@@ -32,12 +32,9 @@ public class ProtocolTests : IDisposable
     private static (Server Server, string Root) Site(string kind) => kind switch
     {
         "ftp" => Servers.Ftp(),
-        "ftps" => Servers.Ftp(FTPEnryptMode.OnlyData),
         "ftpes" => Servers.Ftp(FTPEnryptMode.All),
         "sftp" => Servers.Sftp(),
-        "http" => Servers.WebDav(),
-        "https" => Servers.WebDav(true),
-        _ => (new Server { Host = "127.0.0.1", Port = 1, Username = "u" }, null),
+        _ => Servers.WebDav(true),
     };
 
     private static string[] Names(FileViewModel vm) => vm.Items.Select(f => f.Name).ToArray();
@@ -49,34 +46,16 @@ public class ProtocolTests : IDisposable
         return name;
     }
 
-    [Theory]
-    [InlineData("ftp", true)]
-    [InlineData("ftps", true)]
-    [InlineData("ftpes", true)]
-    [InlineData("ftpes", false)]
-    [InlineData("sftp", true)]
-    [InlineData("http", true)]
-    [InlineData("https", true)]
-    public async Task Login_ListsHome_CloseEmpties(string kind, bool sslOnData)
+    [Fact]
+    public async Task ExplicitTls_ClearDataChannel_Lists()
     {
-        Options.Setting.SSLOnData = sslOnData;
-        var (server, root) = Site(kind);
+        Options.Setting.SSLOnData = false;
+        var (server, root) = Site("ftpes");
         string mark = Mark(root);
         var vm = new FileViewModel(false);
-        var events = new List<bool>();
-        vm.ConnectEvent += (_, e) => events.Add(e);
-        vm.ActionEvent += (_, e) => { events.Add(e); return Task.CompletedTask; };
 
         Assert.True(await vm.Login(server), string.Join("; ", _gui.Messages));
-        Assert.Equal(new[] { true, false, true }, events);
-        Assert.Equal(server.Name, vm.Title);
         Assert.Contains(vm.Items, f => f.Name == mark && f.Size == 1 && !f.Dir);
-        Assert.Equal(vm.CurrentDir != "/", vm.Items[0].Name == "..");
-
-        await vm.Close();
-        Assert.False(vm.IsConnected);
-        Assert.Empty(vm.Items);
-        Assert.Equal(Options.Lang[L.RemoteFiles], vm.Title);
     }
 
     [Theory]
@@ -123,55 +102,6 @@ public class ProtocolTests : IDisposable
     }
 
     [Fact]
-    public async Task Login_Anonymous()
-    {
-        var (server, root) = Servers.Ftp();
-        server.LoginType = LoginType.Anonymous;
-        server.Username = server.Password = null;
-        string mark = Mark(root);
-        var vm = new FileViewModel(false);
-
-        Assert.True(await vm.Login(server), string.Join("; ", _gui.Messages));
-        Assert.Equal("/", vm.CurrentDir);
-        Assert.Contains(vm.Items, f => f.Name == mark);
-    }
-
-    [Fact]
-    public async Task Login_Ask_CancelledConnectsNothing_AnsweredConnects()
-    {
-        var (server, _) = Servers.Sftp();
-        server.LoginType = LoginType.Ask;
-        server.Username = server.Password = null;
-        var vm = new FileViewModel(false);
-
-        _gui.Ask = _ => Tuple.Create<string, string>(null, null);
-        Assert.False(await vm.Login(server));
-        Assert.False(vm.IsConnected);
-        Assert.Empty(_gui.Messages);
-
-        _gui.Ask = _ => Tuple.Create(Servers.User, Servers.Pass);
-        Assert.True(await vm.Login(server), string.Join("; ", _gui.Messages));
-        Assert.Equal(Servers.Pass, vm.Server.Password);
-        Assert.Equal(Servers.User, server.Username); // RememberAskPass keeps the answer in the entry
-    }
-
-    [Theory]
-    [InlineData("ftp", "Login incorrect")]
-    [InlineData("sftp", "Permission denied")]
-    [InlineData("http", "401")]
-    [InlineData("dead", "refused")]
-    public async Task Login_Refused_ReportsReason(string kind, string reason)
-    {
-        var (server, _) = Site(kind);
-        server.Password = "wrong";
-        var vm = new FileViewModel(false);
-
-        Assert.False(await vm.Login(server));
-        Assert.False(vm.IsConnected);
-        Assert.Contains(_gui.Messages, m => m.Contains(reason));
-    }
-
-    [Fact]
     public async Task ReSortFileList_FoldersFirstThenKeyAndOrder()
     {
         var vm = new FileViewModel(true);
@@ -193,30 +123,6 @@ public class ProtocolTests : IDisposable
         await vm.ReSortFileList(new SortType(SortOrder.Asc, SortBy.Type));
         Assert.Equal(new[] { "..", "zdir", "c.dat", "b.log", "a.txt" }, Names(vm));
         Assert.Equal(vm.SortType, new FileViewModel(true).SortType);
-    }
-
-    [Fact]
-    public async Task LocalPane_HomeNavigation_RememberedFolder()
-    {
-        var vm = new FileViewModel(true, false);
-        string home = _files.Root + "/FTPRush/Downloads/";
-        Assert.True(vm.IsConnected);
-        Assert.Equal((home, Options.Lang[L.LocalFile]), (vm.CurrentDir, vm.Title));
-        Directory.CreateDirectory(home + "sub");
-        await vm.Refresh();
-        Assert.True(await vm.ChangeDir("sub"));
-        Assert.Equal(home + "sub/", Options.Setting.SecondLocalFolder);
-
-        Options.Setting.RememberLocalFolder = true;
-        Assert.Equal(home + "sub/", new FileViewModel(true, false).CurrentDir);
-        Assert.Equal(home, new FileViewModel(true, true).CurrentDir);
-
-        await vm.ReturnToHomeDir();
-        Assert.Equal(home, vm.CurrentDir);
-        await vm.ChangeDir("..");
-        await vm.ChangeDir("..");
-        Assert.Equal(_files.Root + "/", vm.CurrentDir);
-        Assert.DoesNotContain("..", Names(vm));
     }
 
     [Fact]

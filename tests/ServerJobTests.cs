@@ -195,6 +195,14 @@ public class ServerJobTests
         }
         AssertHome(first, site.Server, home);
 
+        // The kept answer: the next connect asks nothing, site.json holds none of it, a restart asks again.
+        Phone.Run(() => ((MenuItem)typeof(FileView).GetField("_disconnect", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(first)).Command.Execute(null));
+        Device.Until(() => !first.GetRemoteViewModel().IsConnected);
+        MenuConnect(first, 0);
+        AssertHome(first, site.Server, home);
+        Assert.DoesNotContain(Servers.Pass, File.ReadAllText(SiteJson));
+        Assert.DoesNotContain("RememberAskPass", File.ReadAllText(SiteJson));
+
         // Anonymous, from the form's Connect: the first pane is connected, so the second signs in.
         var form = Add(page);
         Device.Type(form, "entryName", "anon");
@@ -203,6 +211,10 @@ public class ServerJobTests
         Phone.Run(() => Device.Find<Picker>(form, "pickLoginType").SelectedIndex = (int)LoginType.Anonymous);
         Device.Click(form, "ButtonConnect");
         AssertHome(Device.Page<FileView>(PageType.Second), Items(page).Last(), "/");
+
+        Device.Start(storage: Device.Storage);
+        MenuConnect(Device.Page<FileView>(PageType.First), 0);
+        Device.Popup<AskPassPage>();
     }
 
     [Fact]

@@ -18,20 +18,17 @@ internal class TestFiles : IFileHelper
     public Task<List<string>> PickFileAsync() => Task.FromResult<List<string>>(null);
 }
 
-/// <summary>Screen double: records messages and list resets; prompts answer through the settable functions.</summary>
+/// <summary>Screen double: records messages and list resets; prompts answer nothing (cancel), an existing target is overwritten.</summary>
 internal class TestGui : IGuiHelper
 {
     public readonly List<string> Messages = new();
     public readonly List<string> Resets = new();
-    public Func<Server, Tuple<string, string>> Ask = _ => null;
-    public Func<TransferFileInfo, TransferFileInfo, AskRet> Exist = (_, _) => new AskRet { TaskExist = TargetExist.覆盖 };
-    public Func<string, string> NewName = _ => null;
 
     public void ShowMessage(string title, string msg) { lock (Messages) Messages.Add(msg); }
     public void Quit() { }
     public void ResetFileList(string dir, Server server) { lock (Resets) Resets.Add(dir); }
     public void RefreshFileList(Server server) { }
-    public Task<string> GetNewFileName(string oldname) => Task.FromResult(NewName(oldname));
-    public Task<Tuple<string, string>> AskPassWord(Server server) => Task.FromResult(Ask(server));
-    public Task<AskRet> AskFileExistAction(TransferFileInfo source, TransferFileInfo target) => Task.FromResult(Exist(source, target));
+    public Task<string> GetNewFileName(string oldname) => Task.FromResult<string>(null);
+    public Task<Tuple<string, string>> AskPassWord(Server server) => Task.FromResult<Tuple<string, string>>(null);
+    public Task<AskRet> AskFileExistAction(TransferFileInfo source, TransferFileInfo target) => Task.FromResult(new AskRet { TaskExist = TargetExist.覆盖 });
 }

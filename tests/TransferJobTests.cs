@@ -135,24 +135,46 @@ public class TransferJobTests
         var (ftp, ftpRoot) = Servers.Ftp();
         Login(ftp);
         string remote = Open(first, ftpRoot), local = Open(second, Home);
-        for (int i = 1; i <= 6; i++)
+        for (int i = 1; i <= 8; i++)
         {
             File.WriteAllText($"{local}/a{i}", "new content " + i);
-            File.WriteAllText($"{remote}/a{i}", i == 2 ? "new con" : "old");
+            File.WriteAllText($"{remote}/a{i}", i == 2 ? "new con" : i == 5 ? "old, longer than the source" : "old");
         }
-        Select(second, "Button_Transfer", "a1", "a2", "a3", "a4", "a5", "a6");
+        void Rename(string name, string button)
+        {
+            var page = Device.Popup<RenamePage>();
+            Device.Type(page, "NewNameEntry", name);
+            Device.Click(page, button);
+        }
+        Select(second, "Button_Transfer", Enumerable.Range(1, 8).Select(i => "a" + i).ToArray());
         Assert.Equal(remote + "/a1", Device.Find<Label>(Ask(null), "LabelTargetName").Text);
         Ask("Resume");
         Ask("Rename");
-        var rename = Device.Popup<RenamePage>();
-        Device.Type(rename, "NewNameEntry", "a3-new");
-        Device.Click(rename, "ButtonOK");
+        Rename("a3-new", "ButtonOK");
+        // a4 renamed onto a5, which exists too, then the second rename cancelled: skipped under its own name.
+        Ask("Rename");
+        Rename("a5", "ButtonOK");
+        Ask("Rename");
+        Rename("x", "ButtonCancel");
+        // a5: a target not smaller than the source is written whole.
+        Ask("Resume");
         Ask(null, "ButtonCancel");
         Ask("Skip", always: true);
-        Device.Until(() => M.SuccessItems.Count == 3 && M.SkippedItems.Count == 3);
+        Device.Until(() => M.SuccessItems.Count == 4 && M.SkippedItems.Count == 4);
         Assert.Equal(0, Device.PopupCount);
-        Assert.Equal(["new content 1", "new content 2", "old", "new content 3", "old", "old", "old"],
-            new[] { "a1", "a2", "a3", "a3-new", "a4", "a5", "a6" }.Select(f => File.ReadAllText($"{remote}/{f}")));
+        Assert.Equal(["new content 1", "new content 2", "old", "new content 3", "old", "new content 5", "old", "old", "old"],
+            new[] { "a1", "a2", "a3", "a3-new", "a4", "a5", "a6", "a7", "a8" }.Select(f => File.ReadAllText($"{remote}/{f}")));
+        Assert.Equal(remote + "/a4", Phone.Run(() => M.SkippedItems.First(i => i.Name == "a4").TargetName));
+
+        // A new run asks again; resume onto a WebDAV target (no append) writes the whole file.
+        var (webDav, davRoot) = Servers.WebDav();
+        Login(webDav);
+        string dav = Open(second, davRoot);
+        File.WriteAllText(dav + "/a1", "new");
+        Select(first, "Button_Transfer", "a1");
+        Ask("Resume");
+        Device.Until(() => M.SuccessItems.Count == 5);
+        Assert.Equal("new content 1", File.ReadAllText(dav + "/a1"));
     }
 
     [Fact]

@@ -82,15 +82,6 @@ public class TransferTests : IDisposable
         return (vm, home + w + "/");
     }
 
-    // An FTP folder for manager-level items: (server, folder path, which is also its path on disk).
-    private static (Server Server, string Dir) FtpDir()
-    {
-        var (server, root) = Servers.Ftp();
-        string dir = root + "/t" + Guid.NewGuid().ToString("N")[..8] + "/";
-        Directory.CreateDirectory(dir);
-        return (server, dir);
-    }
-
     private string LocalFile(string name, byte[] data)
     {
         string dir = _files.Root + "/src/";
@@ -106,7 +97,6 @@ public class TransferTests : IDisposable
     [InlineData("ftp", "sftp", false)]
     [InlineData("sftp", "http", false)]
     [InlineData("ftp", "ftpes", true)]
-    [InlineData("ftpes", "ftp", true)]
     public async Task FileAndFolderTree_ArriveByteEqual(string from, string to, bool fxp)
     {
         Options.Setting.DirectFXP = fxp;
@@ -127,56 +117,6 @@ public class TransferTests : IDisposable
         Assert.True(Directory.Exists(d + "tree/empty"));
         Assert.Contains(dst.CurrentDir, _gui.Resets);
         Assert.Contains(dst.CurrentDir + "tree/sub/", _gui.Resets);
-    }
-
-    [Theory]
-    [InlineData(TargetExist.覆盖)]
-    [InlineData(TargetExist.续传)]
-    [InlineData(TargetExist.重命名)]
-    [InlineData(TargetExist.跳过)]
-    public async Task TargetExists_ChoiceActs(TargetExist choice)
-    {
-        var data = Data(200_000);
-        var (server, dir) = FtpDir();
-        File.WriteAllBytes(dir + "f.bin", choice == TargetExist.续传 ? data[..80_000] : "old content"u8.ToArray());
-        TransferFileInfo asked = null;
-        _gui.Exist = (source, target) => { asked = target; return new AskRet { TaskExist = choice }; };
-        _gui.NewName = _ => "g.bin";
-
-        M.Add([TransferManager.NewItem(Server.Local, LocalFile("f.bin", data), server, dir + "f.bin")], false);
-        await Ended(1);
-
-        Assert.Equal(dir + "f.bin", asked.Name);
-        Assert.Equal(choice == TargetExist.续传 ? 80_000 : 11, asked.Size);
-        if (choice == TargetExist.跳过) Assert.Single(M.SkippedItems);
-        else Assert.Single(M.SuccessItems);
-        bool renamed = choice == TargetExist.重命名;
-        Assert.Equal(choice == TargetExist.跳过 || renamed ? "old content"u8.ToArray() : data, File.ReadAllBytes(dir + "f.bin"));
-        Assert.Equal(renamed, File.Exists(dir + "g.bin") && File.ReadAllBytes(dir + "g.bin").SequenceEqual(data));
-    }
-
-    [Fact]
-    public async Task TargetExists_AlwaysHoldsForTheRun()
-    {
-        string dir = _files.Root + "/dst/";
-        Directory.CreateDirectory(dir);
-        var items = Enumerable.Range(0, 3).Select(i =>
-        {
-            File.WriteAllText(dir + i, "old");
-            return TransferManager.NewItem(Server.Local, LocalFile(i.ToString(), Data(10)), Server.Local, dir + i);
-        }).ToList();
-        int asks = 0;
-        _gui.Exist = (_, _) => { Interlocked.Increment(ref asks); return new AskRet { TaskExist = TargetExist.跳过, Always = true }; };
-
-        M.Add(items, false);
-        await Ended(3);
-        Assert.Equal(1, asks);
-        Assert.Equal(3, M.SkippedItems.Count);
-
-        // A new run asks again.
-        M.Add([TransferManager.NewItem(Server.Local, LocalFile("n", Data(10)), Server.Local, dir + "0")], false);
-        await Ended(4);
-        Assert.Equal(2, asks);
     }
 
     [Fact]
@@ -207,81 +147,5 @@ public class TransferTests : IDisposable
         M.ResetSuccessfulItemRange([item]);
         await Until(() => M.SuccessItems.Count == 1 && !M.IsActive && item.TransferState == TransferState.Finished);
         Assert.Equal(File.ReadAllBytes(src), File.ReadAllBytes(dst));
-    }
-
-    [Fact]
-    public async Task SpeedLimit_SlowsUploads_AndParallelIsCapped()
-    {
-        var (server, dir) = FtpDir();
-        var data = Data(512 * 1024);
-        string local = LocalFile("big.bin", data);
-        var sw = Stopwatch.StartNew();
-        M.Add([TransferManager.NewItem(Server.Local, local, server, dir + "free.bin")], false);
-        await Ended(1);
-        double free = sw.Elapsed.TotalSeconds;
-
-        Options.Setting.LocalToServerSpeedLimit = 512; // KB/s, shared by the running uploads
-        Options.Setting.TransferMaxNum = 2;
-        int most = 0;
-        sw.Restart();
-        var items = Enumerable.Range(0, 3).Select(i => TransferManager.NewItem(Server.Local, local, server, dir + i)).ToList();
-        M.Add(items, false);
-        while (M.SuccessItems.Count + M.FailedItems.Count < 4 || M.IsActive)
-        {
-            Assert.True(sw.Elapsed.TotalSeconds < 60, "timed out");
-            most = Math.Max(most, items.Count(i => i.TransferState == TransferState.Transfering));
-            M.RefreshSpeed();
-            await Task.Delay(20);
-        }
-        double limited = sw.Elapsed.TotalSeconds;
-
-        Assert.Equal(2, most);
-        Assert.InRange(limited, 2.5, 6); // 1.5 MB at 0.5 MB/s
-        Assert.True(limited > free * 5, $"free {free}s, limited {limited}s");
-        Assert.Equal(data, File.ReadAllBytes(dir + "2"));
-    }
-
-    [Fact]
-    public async Task ManualTransfer_QueuesOnlyWhenTicked_UnderSaveAsName()
-    {
-        var (src, s) = await Pane("local");
-        var (dst, d) = await Pane("ftp");
-        File.WriteAllBytes(s + "m.bin", Data(5000));
-
-        src.ManualTransferFile("", dst, "x", false);
-        src.ManualTransferFile("m.bin", dst, "saved.bin", true);
-        await Until(() => M.QueueItems.Count == 1);
-        await Task.Delay(300);
-        Assert.False(M.IsActive);
-        Assert.Equal(TransferState.Queued, M.QueueItems[0].TransferState);
-
-        M.StartProcess();
-        await Ended(1);
-        Assert.Equal(File.ReadAllBytes(s + "m.bin"), File.ReadAllBytes(d + "saved.bin"));
-    }
-
-    [Fact]
-    public async Task LoadFile_FinishesOrIsCancelled()
-    {
-        var (server, dir) = FtpDir();
-        File.WriteAllBytes(dir + "p.bin", Data(256 * 1024));
-        TransferItem Item() => new()
-        {
-            SourceServer = server, TargetServer = Server.Local, SourceName = dir + "p.bin",
-            TargetName = _files.Root + "/p.bin", TransferType = TransferType.Download, TransferState = TransferState.Transfering
-        };
-
-        Directory.CreateDirectory(_files.Root);
-        var first = Item();
-        Assert.True(await M.LoadFile(first) == TransferState.Finished, first.Error);
-        Assert.Equal(File.ReadAllBytes(dir + "p.bin"), File.ReadAllBytes(_files.Root + "/p.bin"));
-
-        Options.Setting.ServerToLocalSpeedLimit = 32;
-        var item = Item();
-        var load = M.LoadFile(item);
-        await Until(() => item.Transferred > 0);
-        item.Cancel();
-        Assert.Equal(TransferState.Stopped, await load);
-        Assert.Empty(M.SuccessItems);
     }
 }

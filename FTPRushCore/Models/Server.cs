@@ -36,7 +36,8 @@ namespace FTPRushCore.Models
         public FTPEnryptMode FTPEnryptMode { get => _encryptMode; set => Set(ref _encryptMode, value); }
         /// <summary>HTTP and HTTPS share one WebDAV entry; this picks the scheme.</summary>
         public bool UseHTTPS { get => _useHTTPS; set => Set(ref _useHTTPS, value); }
-        /// <summary>Set by the password prompt: keep the answered password for the session.</summary>
+        /// <summary>Set by the password prompt: keep the answered password for the app's run.</summary>
+        [JsonIgnore]
         public bool RememberAskPass { get; set; } = true;
 
         [JsonIgnore]

@@ -49,6 +49,8 @@ namespace FTPRushCore.Protocol
         public async Task<List<RushFileInfo>> ListDir(string dir, CancellationToken ct = default)
         {
             var list = await Client.GetListing(dir, FtpListOption.AllFiles, ct);
+            // Some servers (vsftpd) list a missing folder as empty.
+            if (list.Length == 0 && !await Client.DirectoryExists(dir, ct)) throw new DirectoryNotFoundException("Folder not found: " + dir);
             return list.Where(f => f.Name is not ("." or "..")).Select(f => new RushFileInfo
             {
                 Name = f.Name,

@@ -96,6 +96,8 @@ namespace FTPRushCore.Transfer
             var state = await Task.Run(() => Process(item, CancellationToken.None, true));
             lock (_lock) _running.Remove(item);
             item.TransferState = state;
+            // Reported after the caller's own continuation, which closes its loading popup.
+            if (state == TransferState.Failed) (_ctx ?? new SynchronizationContext()).Post(_ => Rush.ReportError(item.Error), null);
             return state;
         }
 
@@ -259,7 +261,9 @@ namespace FTPRushCore.Transfer
                     mode ??= await Decide(item, info, dst, ct);
                     if (mode == TargetExist.跳过) return TransferState.Skipped;
 
-                    long offset = mode == TargetExist.续传 ? (await dst.GetFileInfo(item.TargetName, ct))?.Size ?? 0 : 0;
+                    // WebDAV cannot append, and a target not smaller than the source is no part of it: both are written whole.
+                    long offset = mode == TargetExist.续传 && dst is not WebDavFileClient ? (await dst.GetFileInfo(item.TargetName, ct))?.Size ?? 0 : 0;
+                    if (offset >= info.Size) offset = 0;
                     var start = DateTime.Now;
                     if (Options.Setting.DirectFXP && src is FtpFileClient fs && dst is FtpFileClient fd)
                     {
@@ -292,15 +296,16 @@ namespace FTPRushCore.Transfer
                         return TransferState.Failed;
                     }
                     item.RetryCount++;
-                    try { await Task.Delay(TimeSpan.FromSeconds(Options.Setting.ConnectionDelay), ct); }
+                    try { await Task.Delay(TimeSpan.FromSeconds(Math.Max(0, Options.Setting.ConnectionDelay)), ct); }
                     catch (OperationCanceledException) { return stop.IsCancellationRequested ? TransferState.Queued : TransferState.Stopped; }
                 }
             }
         }
 
-        /// <summary>What to do with the target: asks when it exists; rename loops until a free name.</summary>
+        /// <summary>What to do with the target: asks when it exists; rename loops until a free name. A skipped item keeps its name.</summary>
         async Task<TargetExist> Decide(TransferItem item, RushFileInfo source, IFileClient dst, CancellationToken ct)
         {
+            string original = item.TargetName;
             while (true)
             {
                 var target = await dst.GetFileInfo(item.TargetName, ct);
@@ -326,9 +331,14 @@ namespace FTPRushCore.Transfer
                 {
                     _askLock.Release();
                 }
+                if (ret == TargetExist.跳过) item.TargetName = original;
                 if (ret != TargetExist.重命名) return ret;
                 var name = await OnUi(() => Rush.GuiHelper.GetNewFileName(item.TargetName));
-                if (string.IsNullOrEmpty(name)) return TargetExist.跳过;
+                if (string.IsNullOrEmpty(name))
+                {
+                    item.TargetName = original;
+                    return TargetExist.跳过;
+                }
                 item.TargetName = FileClient.Parent(item.TargetName) + name;
             }
         }

@@ -20,6 +20,9 @@ namespace FTPRushCore.ViewModels
         private CancellationTokenSource _cts;
         private string _home;
 
+        /// <summary>Answers of the Ask prompt kept ("always" box) for the app's run, by server entry.</summary>
+        internal static readonly List<(Server Entry, Tuple<string, string> Answer)> KeptAnswers = new();
+
         /// <summary>
         /// GetShareMode: the share-target picker's view; the local side waits for Login and does
         /// not follow or change the remembered folder.
@@ -62,18 +65,13 @@ namespace FTPRushCore.ViewModels
             if (server == null) return false;
             if (IsConnected) await Close();
             var s = server.Protocol == ServerProtocol.Local ? server : server.Clone();
+            Tuple<string, string> answer = null;
             if (s.LoginType == LoginType.Ask)
             {
-                var answer = await Rush.GuiHelper.AskPassWord(server);
+                answer = KeptAnswers.FirstOrDefault(k => k.Entry.IsSameServer(server)).Answer ?? await Rush.GuiHelper.AskPassWord(server);
                 if (answer == null || answer.Item1 == null && answer.Item2 == null) return false;
                 s.Username = answer.Item1;
                 s.Password = answer.Item2;
-                // The prompt's "always" box: the answer stays in the server entry.
-                if (server.RememberAskPass)
-                {
-                    server.Username = answer.Item1;
-                    server.Password = answer.Item2;
-                }
             }
             bool ok = await Run(Options.Lang[L.Connect] + " " + (s.Host ?? s.Name), async ct =>
             {
@@ -85,6 +83,12 @@ namespace FTPRushCore.ViewModels
                 await Show(_home, true, ct);
             });
             if (!ok) Reset();
+            // The prompt's "always" box: an answer that connects is kept for the entry.
+            if (answer != null)
+            {
+                KeptAnswers.RemoveAll(k => k.Entry.IsSameServer(server));
+                if (ok && server.RememberAskPass) KeptAnswers.Add((server.Clone(), answer));
+            }
             SetTitle();
             ConnectEvent?.Invoke(this, IsConnected);
             return ok;
