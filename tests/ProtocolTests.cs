@@ -9,34 +9,8 @@ namespace FTPRushMaui.Tests;
 
 /// <summary>File panes (FileViewModel) on this device and on real servers (see Servers).</summary>
 [Collection("core-static")]
-public class ProtocolTests : IDisposable
+public class ProtocolTests : CoreTests
 {
-    private readonly TestFiles _files = new();
-    private readonly TestGui _gui = new();
-
-    public ProtocolTests()
-    {
-        Rush.FileHelper = _files;
-        Rush.GuiHelper = _gui;
-        Options.Setting = new Setting();
-    }
-
-    public void Dispose()
-    {
-        Rush.FileHelper = null;
-        Rush.GuiHelper = null;
-        Options.Setting = new Setting();
-        if (Directory.Exists(_files.Root)) Directory.Delete(_files.Root, true);
-    }
-
-    private static (Server Server, string Root) Site(string kind) => kind switch
-    {
-        "ftp" => Servers.Ftp(),
-        "ftpes" => Servers.Ftp(FTPEnryptMode.All),
-        "sftp" => Servers.Sftp(),
-        _ => Servers.WebDav(true),
-    };
-
     private static string[] Names(FileViewModel vm) => vm.Items.Select(f => f.Name).ToArray();
 
     private static string Mark(string dir)
@@ -65,20 +39,7 @@ public class ProtocolTests : IDisposable
     [InlineData("https")]
     public async Task CreateRenameDelete_FolderWithContents(string kind)
     {
-        FileViewModel vm;
-        string home;
-        if (kind == "local")
-        {
-            vm = new FileViewModel(true);
-            home = vm.CurrentDir;
-        }
-        else
-        {
-            var (server, root) = Site(kind);
-            vm = new FileViewModel(false);
-            Assert.True(await vm.Login(server), string.Join("; ", _gui.Messages));
-            home = root + "/";
-        }
+        var (vm, home) = await Open(kind);
         string w = "w" + Guid.NewGuid().ToString("N")[..8], dir = home + w + "/";
 
         Assert.True(await vm.CreateDirectory(w));

@@ -10,18 +10,15 @@ namespace FTPRushMaui.Tests;
 
 /// <summary>TransferManager and the FileViewModel transfer calls, on this device and real servers.</summary>
 [Collection("core-static")]
-public class TransferTests : IDisposable
+public class TransferTests : CoreTests
 {
-    private readonly TestFiles _files = new();
-    private readonly TestGui _gui = new();
     // Made off any context when first: the lists then change inline (tests have no main thread).
     private readonly TransferManager M = Task.Run(TransferManager.Instance).Result;
 
     public TransferTests()
     {
-        Rush.FileHelper = _files;
-        Rush.GuiHelper = _gui;
-        Options.Setting = new Setting { ConnectionRetryNum = 0, ConnectionDelay = 0 };
+        Options.Setting.ConnectionRetryNum = 0;
+        Options.Setting.ConnectionDelay = 0;
         M.StopAndRemoveAll();
         Until(() => M.QueueItems.Count == 0 && !M.IsActive).Wait();
         M.SuccessItems.Clear();
@@ -29,13 +26,10 @@ public class TransferTests : IDisposable
         M.SkippedItems.Clear();
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         M.StopAndRemoveAll();
-        Rush.FileHelper = null;
-        Rush.GuiHelper = null;
-        Options.Setting = new Setting();
-        if (Directory.Exists(_files.Root)) Directory.Delete(_files.Root, true);
+        base.Dispose();
     }
 
     private static async Task Until(Func<bool> done, int seconds = 60)
@@ -56,26 +50,7 @@ public class TransferTests : IDisposable
     // A pane opened in a new empty folder, and that folder's path on this machine.
     private async Task<(FileViewModel Vm, string Disk)> Pane(string kind)
     {
-        FileViewModel vm;
-        string home;
-        if (kind == "local")
-        {
-            vm = new FileViewModel(true);
-            home = vm.CurrentDir;
-        }
-        else
-        {
-            var (server, root) = kind switch
-            {
-                "ftp" => Servers.Ftp(),
-                "ftpes" => Servers.Ftp(FTPEnryptMode.All),
-                "sftp" => Servers.Sftp(),
-                _ => Servers.WebDav(kind == "https"),
-            };
-            vm = new FileViewModel(false);
-            Assert.True(await vm.Login(server), string.Join("; ", _gui.Messages));
-            home = root + "/";
-        }
+        var (vm, home) = await Open(kind);
         string w = "t" + Guid.NewGuid().ToString("N")[..8];
         Directory.CreateDirectory(home + w);
         Assert.True(await vm.ChangeDir(w));
