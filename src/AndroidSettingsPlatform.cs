@@ -55,10 +55,10 @@ namespace FTPRushMaui
                 }
             });
 
-            // timeout auto complete
+            // timeout auto complete, of this request only
             if (timeoutMs > 0)
             {
-                _ = Task.Delay(timeoutMs).ContinueWith(_ => NotifyReturnFromSettings());
+                _ = Task.Delay(timeoutMs).ContinueWith(_ => { lock (s_lock) if (_tcs?.Task == task) NotifyReturnFromSettings(); });
             }
 
             return task;

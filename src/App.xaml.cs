@@ -118,12 +118,15 @@ public partial class App : Application
                 }
             }
         }
-        catch 
+        catch (Exception e)
         {
+            // An unreadable file is not taken for a missing one: the reason is shown, no demo entry.
+            ReportError(e.Message);
+            return;
         }
 
-        // Reached when the file is missing, blank, deserializes to null or fails to read. The list
-        // is then replaced with a single demo entry.
+        // Reached when the file is missing, blank or deserializes to null. The list is then
+        // replaced with a single demo entry.
         serversViewModel.Items.Clear();
 
         FTPRushCore.Models.Server server = new FTPRushCore.Models.Server
@@ -171,8 +174,7 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// Overwrites site.json with the whole current list. Any failure is swallowed, so the caller is
-    /// not told when saving fails.
+    /// Overwrites site.json with the whole current list. A failure is reported to the user.
     /// </summary>
     public async Task SaveServerItems(ServersViewModel serversViewModel)
     {
@@ -189,8 +191,9 @@ public partial class App : Application
             string jsonstring = JsonConvert.SerializeObject(serversViewModel.Items);
             await File.WriteAllTextAsync(fullFile, jsonstring);
         }
-        catch 
+        catch (Exception e)
         {
+            ReportError(e.Message);
         }
     }
 

@@ -345,6 +345,7 @@ public class MainActivity : MauiAppCompatActivity
                 }
                 catch (Exception ex)
                 {
+                    Rush.ReportError(ex.Message);
                 }
                 finally
                 {

@@ -51,5 +51,8 @@ internal static class Device
 
     public static void Click(Element page, string button) => Phone.Run(() => ((Button)page.FindByName(button)).SendClicked());
 
+    /// <summary>Clicks the popup's button, then presses back while the popup is still closing (a quick second press).</summary>
+    public static void ClickThenBack(Page page, string button) => Phone.Run(() => { ((Button)page.FindByName(button)).SendClicked(); page.SendBackButtonPressed(); });
+
     public static void Type(Element page, string entry, string text) => Phone.Run(() => ((Entry)page.FindByName(entry)).Text = text);
 }

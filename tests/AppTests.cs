@@ -24,5 +24,14 @@ public class AppTests
         Phone.Resume();
         Device.Until(() => Phone.Activity.IsFinishing);
         Assert.Null(App.GetPage(PageType.Server));
+
+        // A request's timeout ends that request only, not a later one that waits for the return from the settings.
+        var earlier = SettingsPermissionService.OpenManageAllFilesAccessSettingsAsync(300);
+        AndroidSettingsHelper.NotifyReturnFromSettings();
+        var later = SettingsPermissionService.OpenManageAllFilesAccessSettingsAsync();
+        Thread.Sleep(1000);
+        Assert.False(earlier.Result);
+        Assert.False(later.IsCompleted);
+        AndroidSettingsHelper.NotifyReturnFromSettings();
     }
 }

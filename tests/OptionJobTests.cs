@@ -31,7 +31,7 @@ public class OptionJobTests
     {
         var popup = Device.Popup<RGPopup.Maui.Pages.PopupPage>();
         Phone.Run(() => fill(popup));
-        Device.Click(popup, "ButtonOK");
+        Device.ClickThenBack(popup, "ButtonOK");
         Device.Until(() => Device.PopupCount == 0);
         Phone.WaitIdle();
     }

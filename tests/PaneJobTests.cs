@@ -5,6 +5,7 @@ using FTPRushCore.Models;
 using FTPRushCore.Settings;
 using FTPRushCore.Transfer;
 using FTPRushMaui.Views;
+using RGPopup.Maui.Services;
 using CheckBox = FTPRushMaui.Controls.CheckBox;
 
 namespace FTPRushMaui.Tests;
@@ -75,10 +76,14 @@ public class PaneJobTests
         Phone.Run(() => v.RefreshCommand.Execute(null));
         Device.Until(() => Names(v).Contains("d.txt"));
 
+        // A quick second tap opens a second dialog over the first; each answers its own caller.
         Menu(v, "_sort");
-        var sort = Device.Popup<SortPage>();
+        Menu(v, "_sort");
+        Device.Until(() => Device.PopupCount == 2);
+        var sort = Phone.Run(() => (SortPage)PopupNavigation.Instance.PopupStack[0]);
+        Device.Click(Device.Popup<SortPage>(), "ButtonCancel");
         Phone.Run(() => ((RadioBehavior)sort.FindByName("Descending")).IsChecked = ((RadioBehavior)sort.FindByName("BySize")).IsChecked = true);
-        Device.Click(sort, "ButtonOK");
+        Device.ClickThenBack(sort, "ButtonOK");
         Device.Until(() => Names(v).SequenceEqual(["..", "sub", "b.txt", "a.txt", "d.txt"]));
         Device.Start(storage: Device.Storage);
         v = Local;
@@ -106,7 +111,7 @@ public class PaneJobTests
             Menu(v, "_createDir");
             var page = Device.Popup<CreateDirecotryPage>();
             Device.Type(page, "DirNameEntry", name);
-            Device.Click(page, "ButtonOK");
+            Device.ClickThenBack(page, "ButtonOK");
             Device.Until(() => Names(v).Contains(name));
             Assert.True(Directory.Exists(dir + name));
         }
@@ -114,10 +119,21 @@ public class PaneJobTests
         foreach (var (server, root) in new[] { Servers.Ftp(), Servers.Sftp(), Servers.WebDav() })
             Create(Connect(server), root + "/");
 
+        // A second dialog over the first, cancelled: the first still makes its folder.
         var local = Local;
+        Menu(local, "_createDir");
+        Menu(local, "_createDir");
+        Device.Until(() => Device.PopupCount == 2);
+        var first = Phone.Run(() => (CreateDirecotryPage)PopupNavigation.Instance.PopupStack[0]);
+        Device.Click(Device.Popup<CreateDirecotryPage>(), "ButtonCancel");
+        string made = "new" + Id();
+        Device.Type(first, "DirNameEntry", made);
+        Device.Click(first, "ButtonOK");
+        Device.Until(() => Names(local).Contains(made));
+
         var before = Directory.GetDirectories(Dir(local));
         Menu(local, "_createDir");
-        Device.Click(Device.Popup<CreateDirecotryPage>(), "ButtonCancel");
+        Device.ClickThenBack(Device.Popup<CreateDirecotryPage>(), "ButtonCancel");
         Phone.WaitIdle();
         Assert.Equal(before, Directory.GetDirectories(Dir(local)));
         Assert.Equal(0, Device.PopupCount);
@@ -154,7 +170,7 @@ public class PaneJobTests
             Device.Click(v, "Button_Rename");
             var page = Device.Popup<RenamePage>();
             if (text != null) Device.Type(page, "NewNameEntry", text);
-            Device.Click(page, button);
+            Device.ClickThenBack(page, button);
             Device.Until(() => Device.PopupCount == 0 && !v.GetViewModel().IsActioning);
         }
         foreach (var (v, dir) in new[] { (Connect(ftp), root + "/"), (Local, Dir(Local)) })
@@ -216,7 +232,7 @@ public class PaneJobTests
                 Phone.Run(() => ((CheckBox)page.FindByName("checkBoxRename")).Tap());
                 Device.Type(page, "entryNewName", saveAs);
             }
-            Device.Click(page, "ButtonOK");
+            Device.ClickThenBack(page, "ButtonOK");
             Device.Until(() => Device.PopupCount == 0);
         }
         Send(name, "saved-" + name, false);

@@ -61,6 +61,12 @@ public class ServerJobTests
         Assert.Equal(new[] { "Demo" }, Items(Start()).Select(s => s.Name));
         var page = Start(new Server { Name = "a", Host = "h1" }, new Server { Name = "b", Host = "h2", Protocol = ServerProtocol.SFTP, Port = 22 });
         Assert.Equal(new[] { "a ftp://h1:21", "b sftp://h2:22" }, Items(page).Select(s => s.Name + " " + s.DisplayText));
+
+        // An unreadable site.json shows the reason and is kept; no demo entry stands in for it.
+        Device.Start(s => { Directory.CreateDirectory(s + "/FTPRush/Config"); File.WriteAllText(s + "/FTPRush/Config/site.json", "[{"); });
+        Device.Popup<MessagePage>();
+        Assert.Empty(Items(Device.Page<ServersPage>(PageType.Server)));
+        Assert.Equal("[{", File.ReadAllText(SiteJson));
     }
 
     [Fact]
@@ -189,7 +195,7 @@ public class ServerJobTests
             var ask = Device.Popup<AskPassPage>();
             Assert.Equal(Servers.User, Text(ask, "entryUser"));
             Device.Type(ask, "entryPass", Servers.Pass);
-            Device.Click(ask, answer ? "ButtonOK" : "ButtonCancel");
+            Device.ClickThenBack(ask, answer ? "ButtonOK" : "ButtonCancel");
             Device.Until(() => Device.PopupCount == 0 && !first.GetRemoteViewModel().IsActioning);
             Assert.Equal(answer, first.GetRemoteViewModel().IsConnected);
         }

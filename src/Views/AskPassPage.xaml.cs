@@ -7,10 +7,9 @@ namespace FTPRushMaui.Views;
 public partial class AskPassPage : PopupPage
 {
     /// <summary>
-    /// Static, so only one prompt can be awaited at a time: each new page replaces it, and a caller
-    /// still awaiting the previous page's task is never completed.
+    /// One per page, so each prompt completes its own caller.
     /// </summary>
-    static TaskCompletionSource<Tuple<string, string>> tcs;//user,password
+    TaskCompletionSource<Tuple<string, string>> tcs;//user,password
 
     public string PassWord{ get; set;}
     public string UserName{ get; set;}
@@ -68,7 +67,7 @@ public partial class AskPassPage : PopupPage
             // Cancel yields a pair of nulls; callers must treat null as "no credentials".
             tuple = Tuple.Create<string, string>(null, null);
         }
-		tcs.SetResult(tuple);
+		tcs.TrySetResult(tuple);
         
     }
     protected override  bool OnBackButtonPressed()
@@ -76,7 +75,7 @@ public partial class AskPassPage : PopupPage
         PopupNavigation.Instance.PopAsync(true);
 
 		var tuple = Tuple.Create<string, string>(null, null);
-        tcs.SetResult(tuple);
+        tcs.TrySetResult(tuple);
         // Returning true keeps the platform from handling Back as well, so only this popup closes.
         return true;
     }
@@ -87,7 +86,7 @@ public partial class AskPassPage : PopupPage
         ////调用这句，显示AskPassPage UIpage,但是又不会阻塞下面的代码执行
         await PopupNavigation.Instance.PushAsync(page, true);
 
-        //等待 page中调用tcs.SetResult(tuple);
-        return await tcs.Task;
+        //等待 page中调用tcs.TrySetResult(tuple);
+        return await page.tcs.Task;
     }
 }

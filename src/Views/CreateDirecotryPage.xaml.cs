@@ -8,10 +8,9 @@ namespace FTPRushMaui.Views;
 public partial class CreateDirecotryPage : PopupPage
 {
     /// <summary>
-    /// Shared by every instance; each constructor replaces it, so GetDirName awaits the most
-    /// recently created page's result.
+    /// One per page, so GetDirName awaits the result of the page it created.
     /// </summary>
-    static TaskCompletionSource<string> tcs;
+    TaskCompletionSource<string> tcs;
 
 
 
@@ -36,7 +35,7 @@ public partial class CreateDirecotryPage : PopupPage
     {
         await PopupNavigation.Instance.PopAsync();
 
-        tcs.SetResult(null);
+        tcs.TrySetResult(null);
 
     }
     protected override void OnAppearing()
@@ -49,7 +48,7 @@ public partial class CreateDirecotryPage : PopupPage
         await PopupNavigation.Instance.PopAsync();
 
         // Returns the raw entry text; it is not trimmed or checked for empty.
-        tcs.SetResult(DirNameEntry.Text);
+        tcs.TrySetResult(DirNameEntry.Text);
     }
 
     /// <summary>
@@ -61,7 +60,7 @@ public partial class CreateDirecotryPage : PopupPage
 
         PopupNavigation.Instance.PopAsync();
 
-        tcs.SetResult(null);
+        tcs.TrySetResult(null);
 
         return true;
 
@@ -76,7 +75,7 @@ public partial class CreateDirecotryPage : PopupPage
 
 
 
-        return await tcs.Task;
+        return await cdp.tcs.Task;
 
        
 

@@ -156,5 +156,6 @@ public partial class FailedTransferPage : ContentPage
 	public void SetLanguage()
 	{
         this.Title = Options.Lang[L.FailedTransfers];
+        SetButtonState(false);
 	}
 }

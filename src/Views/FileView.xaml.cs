@@ -931,5 +931,6 @@ public partial class FileView : ContentPage
         GetLocalViewModel().SetTitle();
         GetRemoteViewModel().SetTitle();
         Title = GetViewModel().Title;
+        SetButtonState(false);
     }
 }

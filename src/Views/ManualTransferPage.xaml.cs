@@ -72,23 +72,23 @@ public partial class ManualTransferPage : PopupPage
             // SaveAsFileName fails only when SaveAs is checked.
             if (SaveAs && string.IsNullOrEmpty(SaveAsFileName) || string.IsNullOrEmpty(FileName))
             {
-                TCS.SetResult(false);
+                TCS.TrySetResult(false);
             }
             else
             {
-                TCS.SetResult(true);
+                TCS.TrySetResult(true);
             }
         }
         else
         {
-            TCS.SetResult(false);
+            TCS.TrySetResult(false);
         }
     }
 
     protected override bool OnBackButtonPressed()
     {
         PopupNavigation.Instance.PopAsync();
-        this.TCS.SetResult(false);
+        this.TCS.TrySetResult(false);
         // Returning true stops the platform's default back handling; the popup is closed here and
         // reported as cancelled.
         return true;

@@ -172,6 +172,7 @@ public partial class QueuedFilePage : ContentPage
         this._startProcess.Text = Options.Lang[L.STR_TB_START]; //시작
         this._stopProcess.Text = Options.Lang[L.STR_TB_STOP]; //중지
         this._clear.Text = Options.Lang[L.DIALOG_HEADER_CLEAR_LIST]; //목록 비우기
+        SetButtonState(false);
     }
     
     public async void OnMoreClicked(object? sender, EventArgs e)

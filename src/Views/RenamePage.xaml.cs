@@ -11,10 +11,9 @@ namespace FTPRushMaui.Views
     public partial class RenamePage : PopupPage
     {
         /// <summary>
-        /// Shared by every instance; each constructor replaces it, so GetNewName returns the task
-        /// of the page it just built.
+        /// One per page, so GetNewName returns the task of the page it just built.
         /// </summary>
-        static TaskCompletionSource<string> tcs = null;
+        TaskCompletionSource<string> tcs = null;
         private string m_oldname;
         public RenamePage(string oldname)
         {
@@ -37,13 +36,13 @@ namespace FTPRushMaui.Views
         public async void OnCancelClicked(System.Object sender, System.EventArgs args)
         {
             await PopupNavigation.Instance.PopAsync(true);
-            tcs.SetResult(null);
+            tcs.TrySetResult(null);
         }
 
         protected override bool OnBackButtonPressed()
         {
             PopupNavigation.Instance.PopAsync(true);
-            tcs.SetResult(null);
+            tcs.TrySetResult(null);
             return true;
         }
         public async void OnDoneClicked(System.Object sender, System.EventArgs args)
@@ -52,12 +51,12 @@ namespace FTPRushMaui.Views
             if (m_oldname == NewNameEntry.Text)
             {
                 await PopupNavigation.Instance.PopAsync(true);
-                tcs.SetResult(null);
+                tcs.TrySetResult(null);
             }
             else
             {
                 await PopupNavigation.Instance.PopAsync(true);
-                tcs.SetResult(NewNameEntry.Text);
+                tcs.TrySetResult(NewNameEntry.Text);
             }
         }
 
@@ -73,7 +72,7 @@ namespace FTPRushMaui.Views
             navigation.PushPopupAsync(popup, true);
 
             // The push is not awaited; this task completes when the user closes the popup.
-            return tcs.Task;
+            return popup.tcs.Task;
         }
     }
 }

@@ -183,6 +183,7 @@ namespace FTPRushMaui.Views {
 
         public void SetLanguage() {
             Title = Lang[L.ServerManager];
+            SetButtonState(false);
         }
 
         private int GetSelectedCount() {
@@ -195,8 +196,8 @@ namespace FTPRushMaui.Views {
         /// </summary>
         public void SetButtonState(bool pop) {
 
-            // Labels are reset on every call, so a language change shows after the next selection
-            // change.
+            // Labels are reset on every call; SetLanguage calls it, so a language change shows at
+            // once.
             Button_Delete.Text = Lang[L.DeleteL];
             Button_Cancel.Text = Lang[L.CancelL];
             Button_Edit.Text = Lang[L.EditL];

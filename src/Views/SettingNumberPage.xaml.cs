@@ -11,10 +11,9 @@ using FTPRushCore.Settings;
 public partial class SettingNumberPage : PopupPage
 {
     /// <summary>
-    /// Shared by all instances and replaced by each constructor, so GetNumber always awaits the
-    /// page it just created.
+    /// One per page, so GetNumber always awaits the page it just created.
     /// </summary>
-    static TaskCompletionSource<int> tcs;
+    TaskCompletionSource<int> tcs;
     int _oldNumber;
 
     public SettingNumberPage(string label, int number)
@@ -42,18 +41,18 @@ public partial class SettingNumberPage : PopupPage
             // Empty, non-numeric or out-of-range text throws here and falls back to the previous
             // value.
             var num = int.Parse(entryNumber.Text);
-            tcs.SetResult(num);
+            tcs.TrySetResult(num);
         }
         catch (Exception)
         {
-            tcs.SetResult(_oldNumber);
+            tcs.TrySetResult(_oldNumber);
         }
     }
 
     public async void OnCancelClicked(object sender, EventArgs args)
     {
         await PopupNavigation.Instance.PopAsync(true);
-        tcs.SetResult(_oldNumber);
+        tcs.TrySetResult(_oldNumber);
     }
 
     public static async Task<int> GetNumber(string label, int number)
@@ -63,13 +62,13 @@ public partial class SettingNumberPage : PopupPage
 
         // Completes only through OK, Cancel or Back, since background taps do not close the
         // dialog.
-        return await tcs.Task;
+        return await sn.tcs.Task;
     }
 
     protected override bool OnBackButtonPressed()
     {
         PopupNavigation.Instance.PopAsync(true);
-        tcs.SetResult(_oldNumber);
+        tcs.TrySetResult(_oldNumber);
 
         // Returning true consumes the Back press so the page closes itself.
         return true;

@@ -81,5 +81,6 @@ public partial class SkippedTransferPage : ContentPage
     public void SetLanguage()
     {
         Title = Options.Lang[L.SkippedFiles];
+        SetButtonState(false);
     }
 }

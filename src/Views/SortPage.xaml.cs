@@ -8,10 +8,9 @@ namespace FTPRushMaui.Views;
 public partial class SortPage : PopupPage
 {
     /// <summary>
-    /// Static, so GetNewSortType can await the source created by the latest constructor; a second
-    /// dialog opened before the first closes replaces it and the first caller never completes.
+    /// One per dialog, so a second dialog opened before the first closes completes its own caller.
     /// </summary>
-    static TaskCompletionSource<SortType> tcs;
+    TaskCompletionSource<SortType> tcs;
     private SortType sortType;
 
     public SortPage(SortType oldType)
@@ -64,12 +63,12 @@ public partial class SortPage : PopupPage
     {
         SortPage sort = new SortPage(oldType);
         await PopupNavigation.Instance.PushAsync(sort);
-        return await tcs.Task;
+        return await sort.tcs.Task;
     }
     public async void OnCancelClicked(object sender, EventArgs args)
     {
         await PopupNavigation.Instance.PopAsync();
-        tcs.SetResult(sortType);
+        tcs.TrySetResult(sortType);
     }
     /// <summary>
     /// If no SortBy option is checked, sortBy keeps its old value; if several are, the last checked
@@ -103,7 +102,7 @@ public partial class SortPage : PopupPage
             sortType.sortBy = SortBy.Type;
         }
         await PopupNavigation.Instance.PopAsync();
-        tcs.SetResult(sortType);
+        tcs.TrySetResult(sortType);
     }
     /// <summary>
     /// Returning true consumes the back press; the pop is not awaited, so the previous choice is
@@ -112,7 +111,7 @@ public partial class SortPage : PopupPage
     protected override bool OnBackButtonPressed()
     {
         PopupNavigation.Instance.PopAsync();
-        tcs.SetResult(sortType);
+        tcs.TrySetResult(sortType);
         return true;
     }
 }

@@ -163,5 +163,6 @@ public partial class SuccessfulTransferPage : ContentPage {
 
     public void SetLanguage() {
         Title               = Options.Lang[L.SuccessTasks];
+        SetButtonState(false);
     }
 }

@@ -56,7 +56,7 @@ public partial class TransferPage : TabbedPage
 
     void TransferManager_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName is nameof(TransferManager.IsActive))
+        if (e.PropertyName is nameof(TransferManager.IsActive) && CurrentPage is QueuedFilePage)
             SetButtonMore();
     }
 
@@ -97,7 +97,7 @@ public partial class TransferPage : TabbedPage
 
     void TransferViewModel_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName is nameof(TransferViewModel.QueueCount))
+        if (e.PropertyName is nameof(TransferViewModel.QueueCount) && CurrentPage is QueuedFilePage)
             SetButtonMore();
     }
 
@@ -126,8 +126,8 @@ public partial class TransferPage : TabbedPage
 
     public void SetLanguage()
     {
-        SetTitle();
         labelTitle.Text = Options.Lang[L.FileTransfer];
+        SetTitle();
         _startProcess.Text = Options.Lang[L.Start];
         _stopProcess.Text = Options.Lang[L.Stop];
         _clear.Text = Options.Lang[L.Remove];
