@@ -48,6 +48,17 @@ public class PaneJobTests
 
     static string Id() => Guid.NewGuid().ToString("N")[..8];
 
+    // A quick second tap opens a second dialog over the first: the second is cancelled, the first returned.
+    static T OpenTwice<T>(FileView v, string item) where T : RGPopup.Maui.Pages.PopupPage
+    {
+        Menu(v, item);
+        Menu(v, item);
+        Device.Until(() => Device.PopupCount == 2);
+        var first = Phone.Run(() => (T)PopupNavigation.Instance.PopupStack[0]);
+        Device.Click(Device.Popup<T>(), "ButtonCancel");
+        return first;
+    }
+
     [Fact]
     public void BrowseFollowsTapsHomeRefreshAndSort()
     {
@@ -76,12 +87,8 @@ public class PaneJobTests
         Phone.Run(() => v.RefreshCommand.Execute(null));
         Device.Until(() => Names(v).Contains("d.txt"));
 
-        // A quick second tap opens a second dialog over the first; each answers its own caller.
-        Menu(v, "_sort");
-        Menu(v, "_sort");
-        Device.Until(() => Device.PopupCount == 2);
-        var sort = Phone.Run(() => (SortPage)PopupNavigation.Instance.PopupStack[0]);
-        Device.Click(Device.Popup<SortPage>(), "ButtonCancel");
+        // Each of two dialogs answers its own caller.
+        var sort = OpenTwice<SortPage>(v, "_sort");
         Phone.Run(() => ((RadioBehavior)sort.FindByName("Descending")).IsChecked = ((RadioBehavior)sort.FindByName("BySize")).IsChecked = true);
         Device.ClickThenBack(sort, "ButtonOK");
         Device.Until(() => Names(v).SequenceEqual(["..", "sub", "b.txt", "a.txt", "d.txt"]));
@@ -121,11 +128,7 @@ public class PaneJobTests
 
         // A second dialog over the first, cancelled: the first still makes its folder.
         var local = Local;
-        Menu(local, "_createDir");
-        Menu(local, "_createDir");
-        Device.Until(() => Device.PopupCount == 2);
-        var first = Phone.Run(() => (CreateDirecotryPage)PopupNavigation.Instance.PopupStack[0]);
-        Device.Click(Device.Popup<CreateDirecotryPage>(), "ButtonCancel");
+        var first = OpenTwice<CreateDirecotryPage>(local, "_createDir");
         string made = "new" + Id();
         Device.Type(first, "DirNameEntry", made);
         Device.Click(first, "ButtonOK");
