@@ -15,7 +15,7 @@ namespace FTPRushMaui
 
         public static bool IsAllFilesAccessGranted()
         {
-            if ((int)Build.VERSION.SdkInt < 30) return true;
+            if (Build.VERSION.SdkInt < BuildVersionCodes.R) return true;
             return Android.OS.Environment.IsExternalStorageManager;
         }
 
@@ -49,7 +49,7 @@ namespace FTPRushMaui
                         Android.App.Application.Context.StartActivity(intent);
                     }
                 }
-                catch (global::System.Exception)
+                catch (Exception)
                 {
                     NotifyReturnFromSettings();
                 }

@@ -76,8 +76,6 @@ public class MainActivity : MauiAppCompatActivity
     // is rejected.
     private string? ProcessUri(Android.Net.Uri fileUri)
     {
-        string filePath;
-
         // Try to get path from content URI
         string? path = null;
         try
@@ -200,8 +198,7 @@ public class MainActivity : MauiAppCompatActivity
                 }
                 File.Move(temp, fullTarget);
 
-                filePath = fullTarget;
-                return filePath;
+                return fullTarget;
             }
             finally
             {
@@ -228,8 +225,8 @@ public class MainActivity : MauiAppCompatActivity
         try
         {
             if (intent == null) return;
-            var action = intent?.Action;
-            var mime = intent?.Type;
+            var action = intent.Action;
+            var mime = intent.Type;
             List<string> files = new List<string>();
 
             if (Intent.ActionSend == action && mime != null)

@@ -177,8 +177,8 @@ public partial class FileView : ContentPage
     {
         var dlg = new ManualTransferPage();
         await PopupNavigation.Instance.PushAsync(dlg);
-        var f = await dlg.TCS.Task;
-        if (f)
+        var confirmed = await dlg.TCS.Task;
+        if (confirmed)
         {
             if (dlg.SaveAs)
             {
@@ -409,10 +409,10 @@ public partial class FileView : ContentPage
         {
             if (GetOtherFileViewModel()?.IsConnected ?? false)
             {
-                var itemsG = new[] { _switchToRemote, _refresh, _returnHome, _sort, _createDir, _importPhoto, _importFile, _manualTransfer };
+                var items = new[] { _switchToRemote, _refresh, _returnHome, _sort, _createDir, _importPhoto, _importFile, _manualTransfer };
                 // The menu is keyed by the item's display text, so two items with the same
                 // translated text would map to only the last one.
-                foreach (var item in itemsG) { actions.Add(item.Text); menuMap[item.Text] = item; }
+                foreach (var item in items) { actions.Add(item.Text); menuMap[item.Text] = item; }
             }
             else
             {
@@ -426,8 +426,8 @@ public partial class FileView : ContentPage
             {
                 if (GetOtherFileViewModel()?.IsConnected ?? false)
                 {
-                    var itemsR = new[] { _disconnect, _switchToLocal, _refresh, _returnHome, _sort, _createDir, _uploadPhoto, _uploadFile, _manualTransfer };
-                    foreach (var item in itemsR) { actions.Add(item.Text); menuMap[item.Text] = item; }
+                    var items = new[] { _disconnect, _switchToLocal, _refresh, _returnHome, _sort, _createDir, _uploadPhoto, _uploadFile, _manualTransfer };
+                    foreach (var item in items) { actions.Add(item.Text); menuMap[item.Text] = item; }
                 }
                 else
                 {
@@ -588,7 +588,6 @@ public partial class FileView : ContentPage
         }
         else if (button == Button_Delete)
         {
-            bool ret;
             foreach (RushFileInfo item in GetViewModel().GetSelectedItems())
             {
                 // ".." is the parent folder entry and is never deleted. Folders and files use
@@ -597,18 +596,17 @@ public partial class FileView : ContentPage
                 {
                     if (item.Dir)
                     {
-                        ret = await GetViewModel().DeleteDir(item.Name);
+                        await GetViewModel().DeleteDir(item.Name);
                     }
                     else
                     {
-                        ret = await GetViewModel().DeleteFile(item.Name);
+                        await GetViewModel().DeleteFile(item.Name);
                     }
                 }
             }
         }
         else if (button == Button_Rename)
         {
-            bool ret;
             foreach (RushFileInfo item in GetViewModel().GetSelectedItems())
             {
                 // Rename handles the selected items in order. Cancelling one name dialog (null)
@@ -622,11 +620,11 @@ public partial class FileView : ContentPage
 
                 if (item.Dir)
                 {
-                    ret = await GetViewModel().RenameDir(item.Name, name);
+                    await GetViewModel().RenameDir(item.Name, name);
                 }
                 else
                 {
-                    ret = await GetViewModel().RenameFile(item.Name, name);
+                    await GetViewModel().RenameFile(item.Name, name);
                 }
             }
         }
@@ -731,8 +729,7 @@ public partial class FileView : ContentPage
 
     int GetSelectedCount()
     {
-        List<RushFileInfo> items = GetViewModel().GetSelectedItems();
-        return items.Count();
+        return GetViewModel().GetSelectedItems().Count;
     }
 
     /// <summary>

@@ -228,7 +228,7 @@ public partial class SelectShareTargetFileView : PopupPage
                 }
                 // The local file list is refreshed once, after every shared item has been handled,
                 // not once per item.
-                await (((Application.Current as App))).RefreshFileList(Server.Local);
+                await (Application.Current as App).RefreshFileList(Server.Local);
 
 
             }

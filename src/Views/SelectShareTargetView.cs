@@ -38,7 +38,7 @@ public partial class SelectShareTargetView : PopupPage
         var layout = (StackLayout)sender;
         // The tapped StackLayout sits inside the ViewCell, whose BindingContext is the row's
         // Server.
-        var server = ((Element)layout.Parent).BindingContext as Server;
+        var server = layout.Parent.BindingContext as Server;
         var fileView = new SelectShareTargetFileView(_fileList);
         await PopupNavigation.Instance.PushAsync(fileView, true);
         // Set local mode before logging in, so the picker knows whether the target is the device

@@ -46,7 +46,7 @@ namespace FTPRushMaui.Views
 			}
 			// Setting SelectedItem here fires ProtocoPicker_SelectedIndexChanged, which sets field
 			// visibility, fills pickerEncrypt and overwrites entryPort with a default port; the
-			// stored port is written back at line 156, after this handler has run.
+			// stored port is written back below, after this handler has run.
 			pickerProtocol.SelectedItem = ProtocolHelper.GetProtocolDescription(Server.Protocol);
 
 			labelName.Text = Options.Lang[L.Name] + ":";
@@ -100,7 +100,7 @@ namespace FTPRushMaui.Views
 			else if (Server.Protocol == ServerProtocol.HTTP || Server.Protocol == ServerProtocol.HTTPS)
 			{
 				// Index 0 is "HTTP" and index 1 is "HTTPS", as filled by the protocol handler.
-				Server.UseHTTPS = (this.pickerEncrypt.SelectedIndex != 0);	
+				Server.UseHTTPS = this.pickerEncrypt.SelectedIndex != 0;	
 			}
 			Server.Trim();
 
@@ -140,7 +140,7 @@ namespace FTPRushMaui.Views
 					}
 					if (parsedServer.Protocol == ServerProtocol.HTTPS)
 					{
-						pickerEncrypt.SelectedIndex = (parsedServer.UseHTTPS) ? 1 : 0;
+						pickerEncrypt.SelectedIndex = parsedServer.UseHTTPS ? 1 : 0;
 					}
 					if (parsedServer.Protocol == ServerProtocol.FTP)
 					{
@@ -289,8 +289,8 @@ namespace FTPRushMaui.Views
 						this.pickerEncrypt.Items.Clear();
 						this.pickerEncrypt.Items.Add("HTTP");
 						this.pickerEncrypt.Items.Add("HTTPS");
-						this.pickerEncrypt.SelectedIndex = (Server.UseHTTPS) ? (1) : (0);
-						this.entryPort.Text = (Server.UseHTTPS) ? ("443") : ("80");
+						this.pickerEncrypt.SelectedIndex = Server.UseHTTPS ? 1 : 0;
+						this.entryPort.Text = Server.UseHTTPS ? "443" : "80";
 					}
 				}
 			}
@@ -309,11 +309,11 @@ namespace FTPRushMaui.Views
 			{
 				// Encryption index 1 maps to port 990 and any other index to 21, so choosing an
 				// encryption option always replaces a port the user typed.
-				this.entryPort.Text = (this.pickerEncrypt.SelectedIndex == 1) ? ("990") : ("21");
+				this.entryPort.Text = this.pickerEncrypt.SelectedIndex == 1 ? "990" : "21";
 			}
 			else if (protocol == ServerProtocol.HTTP || protocol == ServerProtocol.HTTPS)
 			{
-				this.entryPort.Text = (this.pickerEncrypt.SelectedIndex == 1) ? ("443") : ("80");
+				this.entryPort.Text = this.pickerEncrypt.SelectedIndex == 1 ? "443" : "80";
 			}
 		}
 

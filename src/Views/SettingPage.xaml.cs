@@ -49,89 +49,89 @@ public partial class SettingPage : ContentPage
 
     private async void TimeOut_Tapped(object sender, EventArgs e)
     {
-        int num1 = await SettingNumberPage.GetNumber(Options.Lang[L.CONNECTION_TIMEOUT], Options.Setting.ConnectionTimeOut);
+        int number = await SettingNumberPage.GetNumber(Options.Lang[L.CONNECTION_TIMEOUT], Options.Setting.ConnectionTimeOut);
 
         // An unchanged value skips the save and refresh; every number handler below follows the
         // same order: compare, store, Save, then LoadValue so the Detail text shows the new value.
-        if (Options.Setting.ConnectionTimeOut == num1)
+        if (Options.Setting.ConnectionTimeOut == number)
             return;
-        Options.Setting.ConnectionTimeOut = num1;
+        Options.Setting.ConnectionTimeOut = number;
         Options.Save();
         this.LoadValue();
     }
 
     private async void DataTimeOut_Tapped(object sender, EventArgs e)
     {
-        int num1 = await SettingNumberPage.GetNumber(Options.Lang[L.CONNECTION_DATA_TIMEOUT], Options.Setting.DataConnectionTimeOut);
+        int number = await SettingNumberPage.GetNumber(Options.Lang[L.CONNECTION_DATA_TIMEOUT], Options.Setting.DataConnectionTimeOut);
 
-        if (Options.Setting.DataConnectionTimeOut == num1)
+        if (Options.Setting.DataConnectionTimeOut == number)
             return;
-        Options.Setting.DataConnectionTimeOut = num1;
+        Options.Setting.DataConnectionTimeOut = number;
         Options.Save();
         this.LoadValue();
     }
 
     private async void MaxRetry_Tapped(object sender, EventArgs e)
     {
-        int num = await SettingNumberPage.GetNumber(Options.Lang[L.CONNECTION_RETRY_NUM], Options.Setting.ConnectionRetryNum);
+        int number = await SettingNumberPage.GetNumber(Options.Lang[L.CONNECTION_RETRY_NUM], Options.Setting.ConnectionRetryNum);
 
-        if (Options.Setting.ConnectionRetryNum == num)
+        if (Options.Setting.ConnectionRetryNum == number)
             return;
-        Options.Setting.ConnectionRetryNum = num;
+        Options.Setting.ConnectionRetryNum = number;
         Options.Save();
         this.LoadValue();
     }
 
     private async void DelayTime_Tapped(object sender, EventArgs e)
     {
-        int num = await SettingNumberPage.GetNumber(Options.Lang[L.CONNECTION_DELAY], Options.Setting.ConnectionDelay);
+        int number = await SettingNumberPage.GetNumber(Options.Lang[L.CONNECTION_DELAY], Options.Setting.ConnectionDelay);
 
-        if (Options.Setting.ConnectionDelay == num) return;
-        Options.Setting.ConnectionDelay = num;
+        if (Options.Setting.ConnectionDelay == number) return;
+        Options.Setting.ConnectionDelay = number;
         Options.Save();
         this.LoadValue();
     }
 
     private async void MaxTransfer_Tapped(object sender, EventArgs e)
     {
-        int num1 = await SettingNumberPage.GetNumber(Options.Lang[L.TRANSFER_MAX_NUM], Options.Setting.TransferMaxNum);
+        int number = await SettingNumberPage.GetNumber(Options.Lang[L.TRANSFER_MAX_NUM], Options.Setting.TransferMaxNum);
 
-        if (Options.Setting.TransferMaxNum == num1)
+        if (Options.Setting.TransferMaxNum == number)
             return;
-        Options.Setting.TransferMaxNum = num1;
+        Options.Setting.TransferMaxNum = number;
         Options.Save();
         this.LoadValue();
     }
 
     private async void ServerToLocalSpeed_Tapped(object sender, EventArgs e)
     {
-        int num1 = await SettingNumberPage.GetNumber(Options.Lang[L.TRANSFER_SPEED_SERVER_TO_LOCAL], Options.Setting.ServerToLocalSpeedLimit);
+        int number = await SettingNumberPage.GetNumber(Options.Lang[L.TRANSFER_SPEED_SERVER_TO_LOCAL], Options.Setting.ServerToLocalSpeedLimit);
 
-        if (Options.Setting.ServerToLocalSpeedLimit == num1)
+        if (Options.Setting.ServerToLocalSpeedLimit == number)
             return;
-        Options.Setting.ServerToLocalSpeedLimit = num1;
+        Options.Setting.ServerToLocalSpeedLimit = number;
         Options.Save();
         this.LoadValue();
     }
 
     private async void LocalToServerSpeed_Tapped(object sender, EventArgs e)
     {
-        int num1 = await SettingNumberPage.GetNumber(Options.Lang[L.TRANSFER_SPEED_LOCAL_TO_SERVER], Options.Setting.LocalToServerSpeedLimit);
+        int number = await SettingNumberPage.GetNumber(Options.Lang[L.TRANSFER_SPEED_LOCAL_TO_SERVER], Options.Setting.LocalToServerSpeedLimit);
 
-        if (Options.Setting.LocalToServerSpeedLimit == num1)
+        if (Options.Setting.LocalToServerSpeedLimit == number)
             return;
-        Options.Setting.LocalToServerSpeedLimit = num1;
+        Options.Setting.LocalToServerSpeedLimit = number;
         Options.Save();
         this.LoadValue();
     }
 
     private async void ServerToServerSpeed_Tapped(object sender, EventArgs e)
     {
-        int num = await SettingNumberPage.GetNumber(Options.Lang[L.TRANSFER_SPEED_SERVER_TO_SERVER], Options.Setting.ServerToServerSpeedLimit);
+        int number = await SettingNumberPage.GetNumber(Options.Lang[L.TRANSFER_SPEED_SERVER_TO_SERVER], Options.Setting.ServerToServerSpeedLimit);
 
-        if (Options.Setting.ServerToServerSpeedLimit == num)
+        if (Options.Setting.ServerToServerSpeedLimit == number)
             return;
-        Options.Setting.ServerToServerSpeedLimit = num;
+        Options.Setting.ServerToServerSpeedLimit = number;
         Options.Save();
         this.LoadValue();
     }
@@ -165,18 +165,18 @@ public partial class SettingPage : ContentPage
         // The popup is opened without awaiting it, so this handler returns at once and makes no
         // change by itself.
         SettingLanguagePage page = new();
-        this.Navigation.PushPopupAsync((RGPopup.Maui.Pages.PopupPage)page, true);
+        this.Navigation.PushPopupAsync(page, true);
     }
 
     private void CellAction_Tapped(object sender, EventArgs e)
     {
         SettingActionPage page = new();
-        this.Navigation.PushPopupAsync((RGPopup.Maui.Pages.PopupPage)page, true);
+        this.Navigation.PushPopupAsync(page, true);
     }
 
     private void Help_Tapped(object sender, EventArgs e)
     {
-        (Application.Current.MainPage as NavigationPage).PushAsync((Page)new HelpPage());
+        (Application.Current.MainPage as NavigationPage).PushAsync(new HelpPage());
     }
 
     private void Contact_Tapped(object sender, EventArgs e)
@@ -322,7 +322,6 @@ public partial class SettingPage : ContentPage
             g[1].Detail = Options.Setting.DefaultActionType == ActionType.Off ? Options.Lang[L.ACTION_OFF] :
                           Options.Setting.DefaultActionType == ActionType.Add ? Options.Lang[L.ACTION_ADD] :
                           Options.Lang[L.ACTION_TRANSFER];
-            ;
             g[2].IsOn = Options.Setting.RememberLocalFolder;
             g[2].Detail = string.Empty;
             g[2].IsSwitch = true;
@@ -360,19 +359,6 @@ public partial class SettingPage : ContentPage
                     it.Detail = string.Empty;
                 }
             }
-        }
-
-        try
-        {
-            foreach (var g in _groups)
-            {
-                foreach (var it in g)
-                {
-                }
-            }
-        }
-        catch
-        {
         }
     }
 
