@@ -12,7 +12,7 @@ namespace FTPRushMaui
     public partial class AppShell : Shell
     {
         private ServersPage _serverPage;
-        private FileView _fristFilePage;
+        private FileView _firstFilePage;
         private FileView _secondFilePage;
         private SettingPage _settingPage;
         private QueuedFilePage _queuedFilePage;
@@ -51,7 +51,7 @@ namespace FTPRushMaui
                         return;
                     }
                 }
-                catch (global::System.Exception)
+                catch (Exception)
                 {
                     ExitApp();
                     return;
@@ -82,11 +82,11 @@ namespace FTPRushMaui
         private void CreatePage()
         {
             this._serverPage = new ServersPage { Title = Options.Lang[L.Servers], IconImageSource = "site.png" };
-            this._fristFilePage = new FileView(true) { Title = Options.Lang[L.RemoteFiles], IconImageSource = "server.png" };
+            this._firstFilePage = new FileView(true) { Title = Options.Lang[L.RemoteFiles], IconImageSource = "server.png" };
             this._secondFilePage = new FileView(false) { Title = Options.Lang[L.LocalFile], IconImageSource = "local.png" };
             this._settingPage = new SettingPage { Title = Options.Lang[L.Options], IconImageSource = "about.png" };
             this.tabBar.Items.Add(this._serverPage);
-            this.tabBar.Items.Add(this._fristFilePage);
+            this.tabBar.Items.Add(this._firstFilePage);
             this.tabBar.Items.Add(this._secondFilePage);
             this._queuedFilePage = new QueuedFilePage { Title = Options.Lang[L.QueuedItems], IconImageSource = "queue_transfer.png" };
             this._successfulTransferPage = new SuccessfulTransferPage { Title = Options.Lang[L.SuccessfulTransfer], IconImageSource = "queue_success.png" };
@@ -109,7 +109,7 @@ namespace FTPRushMaui
                 case PageType.Server:
                     return this._serverPage;
                 case PageType.First:
-                    return this._fristFilePage;
+                    return this._firstFilePage;
                 case PageType.Second:
                     return this._secondFilePage;
                 case PageType.Transfer:
@@ -138,9 +138,9 @@ namespace FTPRushMaui
         }
         public void SetFirstPageMode(bool blocal)
         {
-            this._fristFilePage?.SetLocalMode(blocal);
-            this._fristFilePage.Title = this._fristFilePage.GetViewModel().Title;
-            this._fristFilePage.IconImageSource = blocal ? "local.png" : "server.png";
+            this._firstFilePage?.SetLocalMode(blocal);
+            this._firstFilePage.Title = this._firstFilePage.GetViewModel().Title;
+            this._firstFilePage.IconImageSource = blocal ? "local.png" : "server.png";
         }
         public void SetSecondPageMode(bool blocal)
         {
@@ -152,7 +152,7 @@ namespace FTPRushMaui
         {
             this._serverPage?.SetLanguage();
             this._settingPage?.SetLanguage();
-            this._fristFilePage?.SetLanguage();
+            this._firstFilePage?.SetLanguage();
             this._secondFilePage?.SetLanguage();
             this._queuedFilePage?.SetLanguage();
             this._successfulTransferPage?.SetLanguage();
@@ -160,7 +160,7 @@ namespace FTPRushMaui
             this._skippedTransferPage?.SetLanguage();
 
             if (this._serverPage != null) this._serverPage.Title = Options.Lang[L.Servers];
-            if (this._fristFilePage != null) this._fristFilePage.Title = this._fristFilePage.IsLocalMode() ? Options.Lang[L.LocalFile] : Options.Lang[L.RemoteFiles];
+            if (this._firstFilePage != null) this._firstFilePage.Title = this._firstFilePage.IsLocalMode() ? Options.Lang[L.LocalFile] : Options.Lang[L.RemoteFiles];
             if (this._secondFilePage != null) this._secondFilePage.Title = this._secondFilePage.IsLocalMode() ? Options.Lang[L.LocalFile] : Options.Lang[L.RemoteFiles];
 
             if (this._transferTab != null) this._transferTab.Title = Options.Lang[L.Transfers];

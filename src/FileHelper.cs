@@ -87,9 +87,8 @@ namespace FTPRushMaui
             {
                 Intent sharingIntent = new Intent(Intent.ActionSend);
                 sharingIntent.SetType("text/plain");
-                String shareBody = text;
                 sharingIntent.PutExtra(Intent.ExtraSubject, "Subject");
-                sharingIntent.PutExtra(Intent.ExtraText, shareBody);
+                sharingIntent.PutExtra(Intent.ExtraText, text);
                 Intent chooserIntent = Intent.CreateChooser(sharingIntent, "Share via");
                 // NewTask goes on the chooser, since that is the intent actually started.
                 chooserIntent.AddFlags(ActivityFlags.NewTask);
@@ -107,12 +106,12 @@ namespace FTPRushMaui
         /// </summary>
         public bool RenameFile(string oldname, string newname)
         {
-            File oldfolder = new File(Path.GetDirectoryName(oldname));
-            string oleFilename = Path.GetFileName(oldname);
+            File oldFolder = new File(Path.GetDirectoryName(oldname));
+            string oldFilename = Path.GetFileName(oldname);
             File newFolder = new File(Path.GetDirectoryName(newname));
             string newFilename = Path.GetFileName(newname);
 
-            File from = new File(oldfolder, oleFilename);
+            File from = new File(oldFolder, oldFilename);
             File to = new File(newFolder, newFilename);
             return from.Exists() && from.RenameTo(to);
         }
@@ -158,8 +157,8 @@ namespace FTPRushMaui
             intent.SetAction(Intent.ActionGetContent);
             intent.PutExtra(Intent.ExtraAllowMultiple, true);
             intent.AddCategory(Intent.CategoryOpenable);
-            string[] permissions = new string[] { "image/*", "video/*" };
-            intent.PutExtra(Intent.ExtraMimeTypes, permissions);
+            string[] mimeTypes = new string[] { "image/*", "video/*" };
+            intent.PutExtra(Intent.ExtraMimeTypes, mimeTypes);
 
             // Precondition: the current activity is MainActivity; the as-cast yields null
             // otherwise.

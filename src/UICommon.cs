@@ -6,7 +6,7 @@ using FTPRushCore.Models;
 
 namespace FTPRushMaui
 {
-    public static class PageExtention
+    public static class PageExtension
     {
         public static async void ConfirmExit(this ContentPage page)
         {
@@ -19,9 +19,9 @@ namespace FTPRushMaui
 
     public class GUIHelper : FTPRushCore.IGuiHelper
     {
-        public void ShowMessage(string tiltle, string msg)
+        public void ShowMessage(string title, string msg)
         {
-            MessagePage.ShowMessage(tiltle, msg);
+            MessagePage.ShowMessage(title, msg);
         }
 
         public void Quit()

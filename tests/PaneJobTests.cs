@@ -10,7 +10,7 @@ using CheckBox = FTPRushMaui.Controls.CheckBox;
 
 namespace FTPRushMaui.Tests;
 
-/// <summary>Jobs 6-10 and 13-15: what a user does on a file pane.</summary>
+/// <summary>What a user does on a file pane: browse and sort, create, delete, rename, switch and disconnect, manual transfer, upload or import, open.</summary>
 [Collection("core-static")]
 public class PaneJobTests
 {

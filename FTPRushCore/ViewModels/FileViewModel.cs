@@ -124,7 +124,7 @@ namespace FTPRushCore.ViewModels
         public Task ReSortFileList(SortType type)
         {
             SortType = type;
-            Options.Setting.SortOrder = type.sortOder;
+            Options.Setting.SortOrder = type.sortOrder;
             Options.Setting.SortBy = type.sortBy;
             if (IsConnected) Fill(Items.Where(f => f.Name != "..").ToList());
             return Task.CompletedTask;
@@ -196,7 +196,7 @@ namespace FTPRushCore.ViewModels
         // Folders first, then the sort key and order; ".." on top below the root.
         private void Fill(List<RushFileInfo> list)
         {
-            bool desc = SortType.sortOder == SortOrder.Desc;
+            bool desc = SortType.sortOrder == SortOrder.Desc;
             var by = SortType.sortBy;
             var cmp = Comparer<RushFileInfo>.Create((a, b) =>
             {

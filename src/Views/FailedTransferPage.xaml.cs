@@ -62,7 +62,7 @@ public partial class FailedTransferPage : ContentPage
         }
         else if(button == Button_Reset)
         {
-            var ITEMS = new List<TransferItem>();
+            var resetList = new List<TransferItem>();
 			// ToList iterates a snapshot, so the loop keeps working if FailedItems changes while
 			// selected items are handed to the transfer manager.
 			foreach (var item in TransferViewModel.Instance().FailedItems.ToList())
@@ -70,10 +70,10 @@ public partial class FailedTransferPage : ContentPage
 				if (item.IsSelected)
 				{
 					item.IsSelected = false;
-					ITEMS.Add(item);
+					resetList.Add(item);
 				}
 			}
-            TransferManager.Instance().ResetFailedItemRange(ITEMS);
+            TransferManager.Instance().ResetFailedItemRange(resetList);
 		}
 		else if (button == Button_Delete)
 		{

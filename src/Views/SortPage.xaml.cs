@@ -21,7 +21,7 @@ public partial class SortPage : PopupPage
         tcs = new TaskCompletionSource<SortType>();
         sortType = oldType;
 
-        if (sortType.sortOder == SortOrder.Asc)
+        if (sortType.sortOrder == SortOrder.Asc)
         {
             Ascending.IsChecked = true;
         }
@@ -78,11 +78,11 @@ public partial class SortPage : PopupPage
     {
         if(Ascending.IsChecked)
         {
-            sortType.sortOder = SortOrder.Asc;
+            sortType.sortOrder = SortOrder.Asc;
         }
         else
         {
-            sortType.sortOder = SortOrder.Desc;
+            sortType.sortOrder = SortOrder.Desc;
         }
 
         if(ByName.IsChecked)
